@@ -1,0 +1,13 @@
+namespace FendeTor.Common
+{
+    // What actually happened when asking Windows to start a program.
+    internal sealed class LaunchResult
+    {
+        /// <summary>
+        /// Set only when the start did not happen; LogLine prints it as the skip reason.
+        /// </summary>
+        internal bool Started;
+        internal string Mode = "";
+        internal string Error;
+    }
+}
