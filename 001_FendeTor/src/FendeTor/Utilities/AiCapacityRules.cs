@@ -199,8 +199,8 @@ namespace FendeTor.Utilities
             DeviceDetecter.IgpuResult igpu = det.CheckiGPUDetail(out string igpuLog);
             log.Append(igpuLog);
             result.NpuVendor = igpu.NpuVendor;
-            // The iGPU lamp is on whenever detection returns any value other than Not_Selected.
-            result.HasIgpu = igpu.HardwareTier != DeviceDetecter.AI_ENV.Not_Selected;
+            // The iGPU lamp is on whenever detection returns any value other than None.
+            result.HasIgpu = igpu.HardwareTier != DeviceDetecter.AI_ENV.None;
             result.IgpuValue = ((int)igpu.HardwareTier).ToString();
             if (result.HasIgpu)
             {
@@ -232,7 +232,7 @@ namespace FendeTor.Utilities
 
             /// <summary>iGPU Lamp state and its AI_ENV token.</summary>
             public bool HasIgpu;
-            public string IgpuValue = ((int)DeviceDetecter.AI_ENV.Not_Selected).ToString();
+            public string IgpuValue = ((int)DeviceDetecter.AI_ENV.None).ToString();
 
             public string NpuVendor = "None";
 

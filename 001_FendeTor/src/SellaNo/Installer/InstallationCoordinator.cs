@@ -17,9 +17,9 @@ internal enum ResumeGateDecision
 {
     Continue,
 
-    BlockRebootNotTaken,
+    BlockedButRunOnceAbsent,
 
-    BlockRebootPendingLaunch,
+    BlockedAndRemove,
 }
 
 /// <summary>

@@ -107,7 +107,7 @@ namespace SellaNo.Shared {
                         if (row.LicenseStatus == 1) activated = true;
                     }
                     log(summary.ToString());
-                    verdict = activated ? ActivationVerdict.Activated : ActivationVerdict.NotLicensed;
+                    verdict = activated ? ActivationVerdict.Licensed : ActivationVerdict.NotLicensed;
                     if (activated) break; // decided; no point asking again
                 } catch (Exception ex) {
                     var hr = unchecked((uint)ex.HResult);

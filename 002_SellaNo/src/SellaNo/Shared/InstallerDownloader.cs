@@ -1,7 +1,6 @@
 using System.Net;
 
 namespace SellaNo.Shared {
-    public enum DownloadOutcome { Downloaded, AlreadyComplete, ServerIgnoredRange, Corrupt, TimedOut, IncompleteTransfer, HttpError }
 
     public sealed class DownloadResult {
         public DownloadOutcome Outcome;

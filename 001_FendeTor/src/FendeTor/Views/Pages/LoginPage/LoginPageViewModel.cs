@@ -198,7 +198,7 @@ namespace FendeTor.Views.Pages.LoginPage
                 case LoginState.WaitingBrowser:
                     StatusText = FendeTor.i18n.LoginPage_Waiting;
                     break;
-                case LoginState.Exchanging:
+                case LoginState.ExchangingCode:
                 // Exchanging and Registering share one message; other states keep the current
                 // text.
                 case LoginState.Registering:

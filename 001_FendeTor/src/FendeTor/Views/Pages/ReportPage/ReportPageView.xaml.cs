@@ -3,7 +3,6 @@ using System.Diagnostics;
 using System.Threading;
 using System.Windows;
 using System.Windows.Controls;
-using FendeTor.CalmeNia;
 using System.Windows.Threading;
 using System.Net.Http;
 
