@@ -1,0 +1,281 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Xml.Linq;
+using CalmeNia.Recovery;
+using Microsoft.Win32;
+using Xunit;
+
+namespace FendeTor.Tests
+{
+    public class RecoveryTests
+    {
+        const string BundleUpgrade = "{AC693919-80DF-4B2A-B7EE-B4653E7E92C1}";
+        const string Uninstall = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\";
+        const string Dependencies = @"SOFTWARE\Classes\Installer\Dependencies\";
+
+        static string CalmeNiaExe
+        {
+            get
+            {
+                string output = AppDomain.CurrentDomain.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar);
+                string configuration = new DirectoryInfo(output).Parent.Name;
+                return Path.GetFullPath(Path.Combine(output, "..", "..", "..", "..", "002_SellaNo", "bin", configuration, "net48", "CalmeNia.exe"));
+            }
+        }
+
+        static int RunCalmeNia(string arguments, string temp, out string output)
+        {
+            var start = new ProcessStartInfo(CalmeNiaExe, arguments) { UseShellExecute = false, RedirectStandardOutput = true };
+            start.EnvironmentVariables["TEMP"] = temp;
+            start.EnvironmentVariables["TMPDIR"] = temp;
+            using (var process = Process.Start(start))
+            {
+                output = process.StandardOutput.ReadToEnd();
+                Assert.True(process.WaitForExit(120000));
+                return process.ExitCode;
+            }
+        }
+
+        static string NewTempDirectory()
+        {
+            string path = Path.Combine(Path.GetTempPath(), "recovery-test-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(path);
+            return path;
+        }
+
+        [Theory]
+        [InlineData("")]
+        [InlineData("repair 1.2.3")]
+        [InlineData("recoverinstall")]
+        [InlineData("recoverinstall not-a-version")]
+        [InlineData("newuninstall 1.2.3")]
+        [InlineData("newuninstall 1.2.3 S-1-5-21-1 pipe extra")]
+        [InlineData("cleanup2")]
+        public void CalmeNiaRefusesUnknownVerbsAndWrongArgumentsWith87(string arguments)
+        {
+            string output;
+            Assert.Equal(87, RunCalmeNia(arguments, Path.GetTempPath(), out output));
+        }
+
+        [Fact]
+        public void CleanupWorkerRefusesARootOutsideTheInstallShape()
+        {
+            string temp = NewTempDirectory();
+            try
+            {
+                string output;
+                Assert.Equal(1, RunCalmeNia("cleanup2 \"" + temp + "\"", temp, out output));
+                Assert.Contains("Unsupported recovery deletion target", output);
+                Assert.True(Directory.Exists(temp));
+            }
+            finally { Directory.Delete(temp, true); }
+        }
+
+        [Fact]
+        public void NewUninstallRunsEveryStepAndExportsItsRecoveryLog()
+        {
+            string temp = NewTempDirectory();
+            string backup = null;
+            try
+            {
+                string output;
+                Assert.Equal(0, RunCalmeNia("newuninstall 1.2.3 S-1-5-21-1", temp, out output));
+                string log = File.ReadAllText(Path.Combine(temp, "CalmeNia-NewUninstall.log"));
+                backup = log.Split('\n').Select(line => line.Trim()).Where(line => line.Contains("backup directory "))
+                    .Select(line => line.Substring(line.IndexOf("backup directory ") + 17)).First();
+                foreach (string step in new[] { "Stop application", "Uninstall products", "Delete install directory",
+                    "Clear persisted settings", "Remove bundle registrations", "Clean invoking user S-1-5-21-1" })
+                    Assert.Contains("BEGIN " + step, log);
+                Assert.Contains("Machine uninstall finished", log);
+                Assert.Contains("New uninstall finished; outer failed steps=0", log);
+                Assert.True(File.Exists(Path.Combine(temp, RecoveryLogExport.RecoveryLogName)));
+            }
+            finally
+            {
+                Directory.Delete(temp, true);
+                if (backup != null) Directory.Delete(backup, true);
+            }
+        }
+
+        sealed class Operations : IRecoveryOperations
+        {
+            public readonly List<string> Calls = new List<string>();
+            public Dictionary<string, int> Codes = new Dictionary<string, int>();
+            public HashSet<string> Present = new HashSet<string>();
+            public void CheckIdle() { Calls.Add("idle"); }
+            public IList<string> PrepareAndBackup() { Calls.Add("prepare"); return new[] { "A", "B" }; }
+            public void StopApplication() { Calls.Add("stop"); }
+            public void TryRemoveInstallDirectory() { Calls.Add("directory"); }
+            public int Uninstall(string productCode) { Calls.Add("uninstall " + productCode); return Codes.TryGetValue(productCode, out int code) ? code : 0; }
+            public bool IsAbsent(string productCode) { Calls.Add("absent " + productCode); return !Present.Contains(productCode); }
+            public void VerifyNoProducts() { Calls.Add("noproducts"); }
+            public void VerifyApplicationStopped() { Calls.Add("stopped"); }
+            public void RemoveBundleRegistration() { Calls.Add("bundle"); }
+        }
+
+        [Fact]
+        public void WorkflowRunsEveryStepInOrderAndRemovesTheBundleLast()
+        {
+            var operations = new Operations { Codes = { ["A"] = 1605 } };
+            Assert.Equal(0, RecoveryWorkflow.Execute(operations));
+            Assert.Equal(new[] { "idle", "prepare", "idle", "stop", "stopped", "idle", "directory",
+                "idle", "uninstall A", "absent A", "idle", "uninstall B", "absent B",
+                "idle", "noproducts", "stopped", "bundle" }, operations.Calls);
+        }
+
+        [Theory]
+        [InlineData(1603, false, 1603, "uninstall A")]
+        [InlineData(3010, false, 3010, "absent A")]
+        [InlineData(0, true, 1603, "absent A")]
+        [InlineData(1605, true, 1603, "absent A")]
+        public void WorkflowStopsAtTheFirstFailedOrRebootingProduct(int code, bool present, int expected, string last)
+        {
+            var operations = new Operations { Codes = { ["A"] = code } };
+            if (present) operations.Present.Add("A");
+            Assert.Equal(expected, RecoveryWorkflow.Execute(operations));
+            Assert.Equal(last, operations.Calls.Last());
+        }
+
+        [Fact]
+        public void StepProgressAdvancesOncePerOuterStepAndCountsFailures()
+        {
+            var sent = new List<int>();
+            var meter = new UninstallStepProgress(sent.Add);
+            var lines = new List<string>();
+            var steps = new UninstallSteps(lines.Add, meter.Complete);
+            meter.Range(10, 90, 4);
+            steps.Run("one", () => steps.Run("nested", () => { }));
+            steps.Run("two", () => { throw new InvalidOperationException("boom"); });
+            steps.Run("three", () => { });
+            steps.Run("four", () => { });
+            steps.Run("extra", () => { });
+            Assert.Equal(new[] { 10, 30, 50, 70, 90 }, sent);
+            Assert.Equal(1, steps.Failures);
+            Assert.Contains(lines, line => line.StartsWith("WARNING two: System.InvalidOperationException: boom"));
+        }
+
+        [Fact]
+        public void RecoveryDirectoryKeepsItsLogAndExportsRecoveryAndMsiLogs()
+        {
+            var messages = new List<string>();
+            string temp = NewTempDirectory();
+            string directory;
+            using (var recovery = new InstallRecovery(new Version(1, 2, 3), messages.Add))
+            {
+                directory = recovery.DirectoryPath;
+                recovery.Failure(new InvalidOperationException("broken"));
+            }
+            try
+            {
+                Assert.Equal(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), Path.GetDirectoryName(directory));
+                Assert.StartsWith("SellaNo-Recovery-", Path.GetFileName(directory));
+                string log = File.ReadAllText(Path.Combine(directory, "Recovery.log"));
+                Assert.Contains("Recovery for version 1.2.3", log);
+                Assert.Contains("FAILED: System.InvalidOperationException: broken", log);
+                Assert.Equal(2, messages.Count);
+
+                File.WriteAllText(Path.Combine(directory, "{B8CB3C30-5D38-4312-B52D-EC5826041D32}-uninstall.log"), "msi");
+                File.WriteAllText(Path.Combine(directory, "Backup-001.xml"), "<Key/>");
+                var names = RecoveryLogExport.Copy(directory, temp, _ => { });
+                Assert.Equal(new[] { "CalmeNia-NewUninstall-msi-{B8CB3C30-5D38-4312-B52D-EC5826041D32}.log", "CalmeNia-NewUninstall-recovery.log" },
+                    names.OrderBy(name => name, StringComparer.Ordinal));
+                Assert.Equal("msi", File.ReadAllText(Path.Combine(temp, names.First(name => name.Contains("-msi-")))));
+            }
+            finally
+            {
+                Directory.Delete(directory, true);
+                Directory.Delete(temp, true);
+            }
+        }
+
+        [Fact]
+        public void SnapshotRecordsEveryValueKindAndSubkeyInThePolicyShape()
+        {
+            string path = @"Software\FendeTorTests\" + Guid.NewGuid().ToString("N");
+            try
+            {
+                using (var key = Registry.CurrentUser.CreateSubKey(path))
+                {
+                    key.SetValue("Installed", 1, RegistryValueKind.DWord);
+                    key.SetValue("Resume", 3, RegistryValueKind.DWord);
+                    key.SetValue("EstimatedSize", 12, RegistryValueKind.DWord);
+                    XElement stateOnly = InstallRecovery.Snapshot(key, "{1}");
+                    Assert.True(NewUninstallPolicy.IsStateOnlyBundle(stateOnly));
+
+                    key.SetValue("Codes", new[] { "a", "b" }, RegistryValueKind.MultiString);
+                    key.SetValue("Data", new byte[] { 1, 2, 3 }, RegistryValueKind.Binary);
+                    key.CreateSubKey("Child").Dispose();
+                    XElement full = InstallRecovery.Snapshot(key, "{1}");
+                    Assert.False(NewUninstallPolicy.IsStateOnlyBundle(full));
+                    Assert.Equal(new[] { "a", "b" }, full.Elements("Value").Single(v => (string)v.Attribute("Name") == "Codes").Elements("Item").Select(i => i.Value));
+                    Assert.Equal("MultiString", (string)full.Elements("Value").Single(v => (string)v.Attribute("Name") == "Codes").Attribute("Kind"));
+                    Assert.Equal("AQID", full.Elements("Value").Single(v => (string)v.Attribute("Name") == "Data").Element("Item").Value);
+                    Assert.Equal("child", ((string)full.Element("Key").Attribute("Name")).ToLowerInvariant());
+                }
+            }
+            finally { Registry.CurrentUser.DeleteSubKeyTree(path, false); }
+        }
+
+        [Fact]
+        public void BundleRemovalTakesLegacyAndStateOnlyRegistrationsOfThisBundleOnly()
+        {
+            string legacy = "{" + Guid.NewGuid() + "}", foreign = "{" + Guid.NewGuid() + "}";
+            string remnant = "{" + Guid.NewGuid() + "}", unknownState = "{" + Guid.NewGuid() + "}";
+            string path = @"Software\FendeTorTests\" + Guid.NewGuid().ToString("N");
+            string cacheRoot = NewTempDirectory();
+            string cache = Path.Combine(cacheRoot, legacy.ToLowerInvariant());
+            Directory.CreateDirectory(cache);
+            File.WriteAllText(Path.Combine(cache, "setup.exe"), "exe");
+            InstallRecovery recovery = null;
+            try
+            {
+                using (var root = Registry.CurrentUser.CreateSubKey(path))
+                {
+                    foreach (var bundle in new[] { legacy, foreign })
+                        using (var key = root.CreateSubKey(Uninstall + bundle))
+                        {
+                            key.SetValue("BundleUpgradeCode", new[] { BundleUpgrade }, RegistryValueKind.MultiString);
+                            key.SetValue("DisplayName", "darlin™");
+                            key.SetValue("Publisher", bundle == legacy ? "Wonder AI" : "Someone Else");
+                            key.SetValue("BundleVersion", "1.0.0.0");
+                            key.SetValue("BundleCachePath", Path.Combine(cache, "setup.exe"));
+                        }
+                    foreach (var bundle in new[] { remnant, unknownState })
+                        using (var key = root.CreateSubKey(Uninstall + bundle))
+                        {
+                            key.SetValue("EstimatedSize", 5, RegistryValueKind.DWord);
+                            key.SetValue("Resume", 3, RegistryValueKind.DWord);
+                            key.SetValue("Installed", 1, RegistryValueKind.DWord);
+                        }
+                    using (var record = root.CreateSubKey(Dependencies + remnant))
+                        record.SetValue("DisplayName", "darlin™");
+                    root.CreateSubKey(Dependencies + legacy + @"\Dependents\" + remnant).Dispose();
+
+                    recovery = new InstallRecovery(new Version(1, 0), _ => { });
+                    recovery.RemoveBundles(new[] { root }, "HKCU", cacheRoot, true);
+
+                    Func<string, bool> exists = sub => { using (var key = root.OpenSubKey(sub)) return key != null; };
+                    Assert.False(exists(Uninstall + legacy));
+                    Assert.False(exists(Uninstall + remnant));
+                    Assert.True(exists(Uninstall + foreign));
+                    Assert.True(exists(Uninstall + unknownState));
+                    Assert.False(exists(Dependencies + remnant));
+                    Assert.False(exists(Dependencies + legacy));
+                    Assert.False(Directory.Exists(cache));
+                    var backups = Directory.GetFiles(recovery.DirectoryPath, "Backup-*.xml").Select(file => XElement.Load(file)).ToList();
+                    Assert.Equal(new[] { legacy, remnant, legacy, remnant }.OrderBy(n => n),
+                        backups.Select(b => (string)b.Attribute("Name")).Select(n => n.Substring(n.LastIndexOf('\\') + 1)).OrderBy(n => n));
+                }
+            }
+            finally
+            {
+                Registry.CurrentUser.DeleteSubKeyTree(path, false);
+                Directory.Delete(cacheRoot, true);
+                if (recovery != null) { recovery.Dispose(); Directory.Delete(recovery.DirectoryPath, true); }
+            }
+        }
+    }
+}
