@@ -15,6 +15,7 @@ namespace FendeTor
 		private readonly BootstrapperApplication _bootstrapper;
 
 		public event PropertyChangedEventHandler PropertyChanged;
+		public InstallationType InstallationType { get; }
 
 		public PackageCombinationConfiguration(WixBootstrapper bootstrapper)
 		{
