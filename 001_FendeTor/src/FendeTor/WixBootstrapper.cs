@@ -17,6 +17,7 @@ using System.Windows.Markup;
 using System.Windows.Threading;
 using SellaNo.Installer;
 using SellaNo.Shared;
+using FendeTor.Common;
 using FendeTor.Utilities;
 using FendeTor.Views;
 using FendeTor.Views.Dialogs;
@@ -473,9 +474,46 @@ namespace FendeTor
             return false;
         }
 
+        /// <summary>
+        /// Cancelled by the wizard's cancel, which stops a payload download in progress.
+        /// </summary>
+        internal CancellationTokenSource DownloadCancellation { get; } = new CancellationTokenSource();
+
+        /// <summary>
+        /// A payload with an http(s) download source is downloaded here, with telemetry beside the
+        /// main log, and handed to the engine as its local source; a failed download is removed
+        /// and the engine fails the payload.
+        /// </summary>
         protected override void OnResolveSource(ResolveSourceEventArgs args)
         {
             base.OnResolveSource(args);
+            if (!Http2DownloadBridge.IsHttpUrl(args.DownloadSource)) return;
+            string destination = Http2DownloadBridge.DestinationFor(args.DownloadSource);
+            string mainLog = Engine.StringVariables.Contains("WixBundleLog") ? Engine.StringVariables["WixBundleLog"] : null;
+            var telemetry = new DownloadTelemetrySession(DownloadTelemetrySession.SpeedFilePathFor(mainLog),
+                mainLog == null ? null : Path.GetFileName(mainLog),
+                Engine.StringVariables.Contains("WixBundleVersion") ? Engine.StringVariables["WixBundleVersion"] : null,
+                args.PayloadId, args.PackageOrContainerId, args.DownloadSource,
+                message => Engine.Log(LogLevel.Standard, message));
+            DownloadResult result = InstallerDownloader.Download(args.DownloadSource, destination, telemetry.Connected,
+                (bytes, total) =>
+                {
+                    telemetry.Progress(bytes, total);
+                    Http2DownloadBridge.Report(args.PackageOrContainerId, args.PayloadId, bytes, total);
+                },
+                DownloadCancellation.Token);
+            telemetry.Finished(result);
+            Engine.Log(result.Outcome == DownloadOutcome.Completed ? LogLevel.Standard : LogLevel.Error,
+                "Download " + args.PayloadId + ": " + result.Outcome + " status=" + result.StatusCode + " bytes=" + result.BytesTransferred +
+                " attempts=" + result.Attempts + (string.IsNullOrEmpty(result.Error) ? "" : " error=" + result.Error));
+            if (result.Outcome == DownloadOutcome.Completed)
+            {
+                Engine.SetLocalSource(args.PackageOrContainerId, args.PayloadId, destination);
+                args.Result = Result.Retry;
+                return;
+            }
+            Http2DownloadBridge.DeleteArtifacts(destination);
+            args.Result = result.Outcome == DownloadOutcome.Canceled ? Result.Cancel : Result.None;
         }
 
         public void RemoveCache()

@@ -428,6 +428,7 @@ namespace FendeTor.Views
             if (applying)
             {
                 cancelRequested = true;
+                Bootstrapper.DownloadCancellation.Cancel();
                 return false;
             }
             Status = 1602;

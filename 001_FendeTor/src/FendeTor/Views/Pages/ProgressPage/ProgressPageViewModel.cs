@@ -1,6 +1,7 @@
 using System.Collections.ObjectModel;
 using System.Windows;
 using Microsoft.Tools.WindowsInstallerXml.Bootstrapper;
+using FendeTor.Common;
 
 namespace FendeTor.Views.Pages.ProgressPage
 {
@@ -22,6 +23,12 @@ namespace FendeTor.Views.Pages.ProgressPage
             wizardViewModel.PropertyChanged += (sender, e) =>
             {
                 if (e.PropertyName == nameof(WizardViewModel.Progress)) OnPropertyChanged(nameof(Progress));
+            };
+            // The bootstrapper's own payload downloads report on the engine's thread.
+            Http2DownloadBridge.Progress += (sender, e) =>
+            {
+                int percent = e.Total > 0 ? (int)(e.Bytes * 100 / e.Total) : 0;
+                WixBootstrapper.BootstrapperDispatcher.BeginInvoke(new System.Action(() => wizardViewModel.ProgressEntries.ReportCache(e.PackageOrContainerId, percent)));
             };
         }
 
