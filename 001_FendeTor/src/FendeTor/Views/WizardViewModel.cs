@@ -545,8 +545,9 @@ namespace FendeTor.Views
                 });
             }
             Status = ResumeGate.ExitCodeRestartRequired;
-            quitting = true;
-            Bootstrapper.Engine.Quit(Status);
+            // Run quits with Status once the window closes; a silent preload run quits here.
+            if (Bootstrapper.PreloadSilent) Bootstrapper.Engine.Quit(Status);
+            else CloseWindow();
             return false;
         }
 
