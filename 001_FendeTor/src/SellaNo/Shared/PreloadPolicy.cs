@@ -101,7 +101,7 @@ namespace SellaNo.Shared {
         /// Only 1, true or yes count as on, with surrounding whitespace ignored; any other value,
         /// including "on", reads as false.
         /// </summary>
-        static bool IsTruthyValue(string value) {
+        internal static bool IsTruthyValue(string value) {
             if (value == null) return false;
             value = value.Trim();
             return string.Equals(value, "1", StringComparison.Ordinal) ||

@@ -11,12 +11,11 @@ namespace SellaNo.Shared {
     public static class WindowsBuildSupport {
         public const int MinimumBuild = 22000;
 
+        /// <summary>
+        /// The same reading as the preload policy's switches: 1, true or yes.
+        /// </summary>
         public static bool IsTruthy(string value) {
-            if (value == null) return false;
-            value = value.Trim();
-            return value == "1" ||
-                   string.Equals(value, "true", StringComparison.OrdinalIgnoreCase) ||
-                   string.Equals(value, "yes", StringComparison.OrdinalIgnoreCase);
+            return PreloadPolicy.IsTruthyValue(value);
         }
 
         public static WindowsBuildVerdict Check(bool skipRequested, Action<string> log) {
