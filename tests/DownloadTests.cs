@@ -20,9 +20,9 @@ namespace FendeTor.Tests
         private readonly List<DownloadConnectionInfo> connections = new List<DownloadConnectionInfo>();
         private readonly List<long> progress = new List<long>();
 
+        // The download folder does not exist yet, as on a fresh machine.
         public DownloadTests()
         {
-            Directory.CreateDirectory(folder);
             var probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
             int port = ((IPEndPoint)probe.LocalEndpoint).Port;
@@ -55,8 +55,8 @@ namespace FendeTor.Tests
             Assert.False(File.Exists(Destination + ".part"));
             Assert.Equal(content.Length, progress.Last());
             DownloadConnectionInfo info = connections.Single();
-            Assert.Equal((1, 200, (long)content.Length, 0L, DownloadStub.Via, DownloadStub.XCache, "7b2e1f", "edge; hit", "req-1", "ak-1"),
-                (info.Attempt, info.StatusCode, info.ContentLength, info.RangeFrom, info.Via, info.XCache, info.EagleId, info.CacheStatus, info.XRequestId, info.XAkamaiRequestId));
+            Assert.Equal((1, 200, new Uri(stub.Url).Port, (long)content.Length, 0L, DownloadStub.Via, DownloadStub.XCache, "7b2e1f", "edge; hit", "req-1", "ak-1"),
+                (info.Attempt, info.StatusCode, info.EdgePort, info.ContentLength, info.RangeFrom, info.Via, info.XCache, info.EagleId, info.CacheStatus, info.XRequestId, info.XAkamaiRequestId));
             Assert.Null(stub.LastRange);
         }
 
@@ -68,6 +68,7 @@ namespace FendeTor.Tests
             // A wrong first byte shows whether the part was kept or started over.
             byte[] part = content.Take(100000).ToArray();
             part[0] ^= 0xFF;
+            Directory.CreateDirectory(folder);
             File.WriteAllBytes(Destination + ".part", part);
 
             DownloadResult result = Run(path);

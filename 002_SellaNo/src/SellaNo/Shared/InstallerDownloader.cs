@@ -44,12 +44,16 @@ namespace SellaNo.Shared {
             var watch = Stopwatch.StartNew();
             var result = new DownloadResult();
             string part = destination + ".part";
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(destination)));
+            IPEndPoint edge = null;
+            // Called with the remote address of each new connection to the URL's service point.
+            ServicePointManager.FindServicePoint(new Uri(url)).BindIPEndPointDelegate = (point, remote, retries) => { edge = remote; return null; };
             using (var client = new HttpClient { Timeout = Timeout.InfiniteTimeSpan }) {
                 for (int attempt = 1; attempt <= MaxAttempts; attempt++) {
                     result.Attempts = attempt;
                     result.Outcome = DownloadOutcome.Failed;
                     try {
-                        if (Attempt(client, url, destination, part, attempt, result, watch, connected, progress, cancel)) break;
+                        if (Attempt(client, url, destination, part, attempt, result, watch, () => edge, connected, progress, cancel)) break;
                     } catch (OperationCanceledException) when (cancel.IsCancellationRequested) {
                         result.Outcome = DownloadOutcome.Canceled;
                         result.Error = "canceled";
@@ -79,7 +83,7 @@ namespace SellaNo.Shared {
         /// One request; true when the destination is complete.
         /// </summary>
         static bool Attempt(HttpClient client, string url, string destination, string part, int attempt, DownloadResult result,
-                            Stopwatch watch, Action<DownloadConnectionInfo> connected, Action<long, long> progress, CancellationToken cancel) {
+                            Stopwatch watch, Func<IPEndPoint> edge, Action<DownloadConnectionInfo> connected, Action<long, long> progress, CancellationToken cancel) {
             long existing = File.Exists(part) ? new FileInfo(part).Length : 0;
             var request = new HttpRequestMessage(HttpMethod.Get, url);
             if (existing > 0) request.Headers.Range = new RangeHeaderValue(existing, null);
@@ -93,6 +97,7 @@ namespace SellaNo.Shared {
                 result.HttpVersion = response.Version.ToString();
                 if (connected != null) connected(new DownloadConnectionInfo {
                     Attempt = attempt, StatusCode = result.StatusCode, HttpVersion = result.HttpVersion,
+                    EdgeIp = edge()?.Address.ToString(), EdgePort = request.RequestUri.Port,
                     ContentLength = length ?? -1, RangeFrom = existing, Resumed = resumed, TtfbMs = watch.ElapsedMilliseconds - sent,
                     Via = Header(response, "Via"), XCache = Header(response, "X-Cache"), EagleId = Header(response, "EagleId"),
                     CacheStatus = Header(response, "Cache-Status"), XRequestId = Header(response, "X-Request-Id"),
