@@ -78,7 +78,6 @@ namespace FendeTor.Tests
             Assert.True(r.Succeeded, r.LogLine());
             Assert.Equal("darlin-" + providerUser, r.UserId);
             Assert.Equal(r.UserId, JwtClaims.Subject(r.SessionToken));
-            Assert.Equal("created", r.Status);
             Assert.True(r.Port > 0);
             Assert.Equal(Html, await browserPage);
             Assert.Equal("WaitingBrowser ExchangingCode Registering Succeeded", string.Join(" ", states));
@@ -167,7 +166,7 @@ namespace FendeTor.Tests
 
             s.ApplyLogin(LoginResult.Fail(LoginProvider.Google, LoginFailure.Timeout, "", "", 1, 2));
             Assert.False(s.Registered);
-            s.ApplyLogin(LoginResult.Success(LoginProvider.Discord, "created", "session", "user-1", 1, 2));
+            s.ApplyLogin(LoginResult.Success(LoginProvider.Discord, "session", "user-1", 1, 2));
             s.ApplyLogin(LoginResult.Fail(LoginProvider.Google, LoginFailure.CloudError, "c", "m", 1, 2));
 
             Assert.True(s.Registered);

@@ -64,6 +64,7 @@ namespace FendeTor.Views
         private bool applying;
         private bool cancelRequested;
         private bool quitting;
+        private bool detectAgain;
 
         public WizardViewModel(WixBootstrapper bootstrapper)
         {
@@ -105,7 +106,8 @@ namespace FendeTor.Views
             bootstrapper.Error += OnError;
             bootstrapper.ApplyComplete += OnApplyComplete;
             bootstrapper.Shutdown += OnShutdown;
-            bootstrapper.NewUninstallProgressChanged += value => OnUi(() => Progress = value);
+            // Posted without waiting: the report comes inside the bootstrapper's progress lock.
+            bootstrapper.NewUninstallProgressChanged += value => WixBootstrapper.BootstrapperDispatcher.BeginInvoke(new Action(() => Progress = value));
         }
 
         public event PropertyChangedEventHandler PropertyChanged;
@@ -248,6 +250,7 @@ namespace FendeTor.Views
         public void InitializeNewUninstall()
         {
             LaunchAction = LaunchAction.Uninstall;
+            IsInstalled = true;
             if (Bootstrapper.Command.Display != Display.Full)
             {
                 StartNewUninstall();
@@ -452,6 +455,8 @@ namespace FendeTor.Views
 
         private void OnDetectUpdateBegin(object sender, DetectUpdateBeginEventArgs e)
         {
+            // The detect that replaces a failed feed check does not read the feed again.
+            if (BootstrapperUpdateState == UpdateState.Failed) return;
             BootstrapperUpdateLocation = e.UpdateLocation;
             SetUpdateState(UpdateState.Checking);
             // Ok asks the engine to read the update feed.
@@ -471,8 +476,14 @@ namespace FendeTor.Views
 
         private void OnDetectUpdateComplete(object sender, DetectUpdateCompleteEventArgs e)
         {
-            if (BootstrapperUpdateState != UpdateState.Available)
-                SetUpdateState(e.Status < 0 ? UpdateState.Failed : UpdateState.Current);
+            if (BootstrapperUpdateState != UpdateState.Checking) return;
+            SetUpdateState(e.Status < 0 ? UpdateState.Failed : UpdateState.Current);
+            // Burn fails the whole detect when the feed can't be read; a second detect replaces it.
+            if (e.Status < 0)
+            {
+                detectAgain = true;
+                Bootstrapper.Engine.Detect();
+            }
         }
 
         private void SetUpdateState(UpdateState state)
@@ -483,10 +494,16 @@ namespace FendeTor.Views
 
         private void OnDetectComplete(object sender, DetectCompleteEventArgs e)
         {
+            if (detectAgain)
+            {
+                detectAgain = false;
+                return;
+            }
             if (e.Status < 0)
             {
                 Status = e.Status;
-                Finish(PageType.FinishErrorPage);
+                if (Bootstrapper.PreloadSilent) Bootstrapper.Engine.Quit(Status);
+                else Finish(PageType.FinishErrorPage);
                 return;
             }
             if (!PassResumeGate()) return;
@@ -584,7 +601,7 @@ namespace FendeTor.Views
         private void OnCacheAcquireBegin(object sender, CacheAcquireBeginEventArgs e)
         {
             ActionType action = ActionTypeUtils.ToActionType(e.Operation);
-            packageActions[e.PackageOrContainerId ?? ""] = action;
+            lock (packageActions) packageActions[e.PackageOrContainerId ?? ""] = action;
             string entry = action == ActionType.Download ? i18n.ProgressPage_ProgressDownloadEntryText
                          : action == ActionType.Extract ? i18n.ProgressPage_ProgressExtractEntryText
                          : i18n.ProgressPage_ProgressCopyEntryText;
@@ -607,7 +624,7 @@ namespace FendeTor.Views
         private void OnExecutePackageBegin(object sender, ExecutePackageBeginEventArgs e)
         {
             ExecutedAction = LaunchAction;
-            packageActions[e.PackageId] = ActionType.Execute;
+            lock (packageActions) packageActions[e.PackageId] = ActionType.Execute;
             string entry = LaunchAction == LaunchAction.Uninstall ? i18n.ProgressPage_ProgressExecuteUninstallEntryText : i18n.ProgressPage_ProgressExecuteEntryText;
             OnUi(() => ProgressEntries.BeginExecute(e.PackageId, entry + " " + packageStrategy.GetPackageNameFromId(e.PackageId)));
             if (cancelRequested) e.Result = Result.Cancel;
@@ -641,7 +658,8 @@ namespace FendeTor.Views
         {
             ErrorPackageId = packageId;
             ActionType action;
-            ErrorActionType = packageId != null && packageActions.TryGetValue(packageId, out action) ? action : ActionType.None;
+            // Caching and executing run on different engine threads.
+            lock (packageActions) ErrorActionType = packageId != null && packageActions.TryGetValue(packageId, out action) ? action : ActionType.None;
             errorCode = code;
             if (message != null) ErrorMessage = message;
         }

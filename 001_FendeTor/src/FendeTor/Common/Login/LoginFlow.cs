@@ -144,7 +144,7 @@ namespace FendeTor.Common.Login
                 Raise(LoginState.Registering);
                 CloudLoginResult cloud = await cloudLogin(provider, token, discordId, email).ConfigureAwait(false);
                 return cloud.Ok
-                    ? Done(LoginResult.Success(provider, cloud.Status, cloud.Token, cloud.UserId, listenPort, (int)clock.ElapsedMilliseconds))
+                    ? Done(LoginResult.Success(provider, cloud.Token, cloud.UserId, listenPort, (int)clock.ElapsedMilliseconds))
                     : Fail(cloud.Failure, cloud.Code, cloud.Message);
             }
             catch (OperationCanceledException) when (cancel.IsCancellationRequested)

@@ -11,7 +11,6 @@ namespace FendeTor.Common.Login
         internal LoginFailure Failure;
         internal string Code = "";
         internal string Detail = "";
-        internal string Status;
         internal string SessionToken;
         internal string UserId;
         /// <summary>Set only when the browser could not be opened.</summary>
@@ -19,8 +18,8 @@ namespace FendeTor.Common.Login
         internal int Port;
         internal int ElapsedMs;
 
-        internal static LoginResult Success(LoginProvider provider, string status, string sessionToken, string userId, int port, int elapsedMs)
-            => new LoginResult { Provider = provider, Succeeded = true, Status = status, SessionToken = sessionToken, UserId = userId, Port = port, ElapsedMs = elapsedMs };
+        internal static LoginResult Success(LoginProvider provider, string sessionToken, string userId, int port, int elapsedMs)
+            => new LoginResult { Provider = provider, Succeeded = true, SessionToken = sessionToken, UserId = userId, Port = port, ElapsedMs = elapsedMs };
 
         internal static LoginResult Fail(LoginProvider provider, LoginFailure failure, string code, string detail, int port, int elapsedMs)
             => new LoginResult { Provider = provider, Failure = failure, Code = code ?? "", Detail = detail ?? "", Port = port, ElapsedMs = elapsedMs };
