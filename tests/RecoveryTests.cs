@@ -31,6 +31,9 @@ namespace FendeTor.Tests
             var start = new ProcessStartInfo(CalmeNiaExe, arguments) { UseShellExecute = false, RedirectStandardOutput = true };
             start.EnvironmentVariables["TEMP"] = temp;
             start.EnvironmentVariables["TMPDIR"] = temp;
+            // Mono's registry: the machine store (HKLM, HKEY_USERS) and the user store stay under temp.
+            start.EnvironmentVariables["MONO_REGISTRY_PATH"] = Path.Combine(temp, "registry");
+            start.EnvironmentVariables["HOME"] = Path.Combine(temp, "home");
             using (var process = Process.Start(start))
             {
                 output = process.StandardOutput.ReadToEnd();
@@ -74,28 +77,67 @@ namespace FendeTor.Tests
             finally { Directory.Delete(temp, true); }
         }
 
-        [Fact]
-        public void NewUninstallRunsEveryStepAndExportsItsRecoveryLog()
+        /// <summary>A key as Mono's registry keeps it: a lower-case folder with its values in values.xml.</summary>
+        static string KeyFolder(string hive, string path) => Path.Combine(hive, path.ToLowerInvariant().Replace('\\', Path.DirectorySeparatorChar));
+
+        static void Seed(string hive, string path, params object[] namesAndValues)
         {
+            var values = new XElement("values");
+            for (int i = 0; i < namesAndValues.Length; i += 2)
+            {
+                object data = namesAndValues[i + 1];
+                values.Add(new XElement("value", new XAttribute("name", namesAndValues[i]), new XAttribute("type", data is string[] ? "string-array" : "string"),
+                    data is string[] ? ((string[])data).Select(item => new XElement("string", item)) : data));
+            }
+            Directory.CreateDirectory(KeyFolder(hive, path));
+            values.Save(Path.Combine(KeyFolder(hive, path), "values.xml"));
+        }
+
+        static IEnumerable<string> ValueNames(string hive, string path) =>
+            XElement.Load(Path.Combine(KeyFolder(hive, path), "values.xml")).Elements("value").Select(value => (string)value.Attribute("name"));
+
+        [Fact]
+        public void NewUninstallRemovesThisProductsStateAndKeepsASnapshotOfEachRemovedKey()
+        {
+            const string Sid = "S-1-5-21-1", RunOnce = @"Software\Microsoft\Windows\CurrentVersion\RunOnce";
             string temp = NewTempDirectory();
+            string machine = Path.Combine(temp, "registry", "LocalMachine"), user = KeyFolder(Path.Combine(temp, "registry", "Users"), Sid);
+            string legacy = "{" + Guid.NewGuid() + "}", foreign = "{" + Guid.NewGuid() + "}";
+            string cache = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Package Cache", legacy);
             string backup = null;
+            Seed(machine, PersistedSettings.KeyPath, PersistedSettings.ValueNames.SelectMany(name => new object[] { name, "1" }).Concat(new[] { "Unrelated", "kept" }).ToArray());
+            foreach (var bundle in new[] { legacy, foreign })
+                Seed(machine, Uninstall + bundle, "BundleUpgradeCode", new[] { BundleUpgrade }, "DisplayName", "darlin™", "BundleVersion", "1.0.0.0",
+                    "Publisher", bundle == legacy ? "Wonder AI" : "Someone Else", "BundleCachePath", Path.Combine(cache, "setup.exe"));
+            Seed(machine, Dependencies + legacy, "DisplayName", "darlin™");
+            Directory.CreateDirectory(cache);
+            File.WriteAllText(Path.Combine(cache, "setup.exe"), "exe");
+            Seed(user, SellaNo.Installer.ResumeGate.LastApplyKeyPath, "Status", "0x80070643");
+            Seed(user, RunOnce, "SellaNoResumeInstall", "\"C:\\Setup\\darlin.exe\" /resumeinstall", "Other", "other.exe");
             try
             {
                 string output;
-                Assert.Equal(0, RunCalmeNia("newuninstall 1.2.3 S-1-5-21-1", temp, out output));
+                Assert.Equal(0, RunCalmeNia("newuninstall 1.2.3 " + Sid, temp, out output));
                 string log = File.ReadAllText(Path.Combine(temp, "CalmeNia-NewUninstall.log"));
                 backup = log.Split('\n').Select(line => line.Trim()).Where(line => line.Contains("backup directory "))
                     .Select(line => line.Substring(line.IndexOf("backup directory ") + 17)).First();
-                foreach (string step in new[] { "Stop application", "Uninstall products", "Delete install directory",
-                    "Clear persisted settings", "Remove bundle registrations", "Clean invoking user S-1-5-21-1" })
-                    Assert.Contains("BEGIN " + step, log);
-                Assert.Contains("Machine uninstall finished", log);
-                Assert.Contains("New uninstall finished; outer failed steps=0", log);
-                Assert.True(File.Exists(Path.Combine(temp, RecoveryLogExport.RecoveryLogName)));
+
+                Assert.Equal(new[] { "Unrelated" }, ValueNames(machine, PersistedSettings.KeyPath));
+                Assert.False(Directory.Exists(KeyFolder(machine, Uninstall + legacy)));
+                Assert.False(Directory.Exists(KeyFolder(machine, Dependencies + legacy)));
+                Assert.False(Directory.Exists(cache));
+                Assert.True(Directory.Exists(KeyFolder(machine, Uninstall + foreign)));
+                Assert.False(Directory.Exists(KeyFolder(user, SellaNo.Installer.ResumeGate.LastApplyKeyPath)));
+                Assert.Equal(new[] { "Other" }, ValueNames(user, RunOnce));
+                var saved = Directory.GetFiles(backup, "Backup-*.xml").Select(file => (string)XElement.Load(file).Attribute("Location")).ToList();
+                foreach (string removed in new[] { "HKLM\\" + PersistedSettings.KeyPath, "HKLM\\" + Uninstall + legacy, "HKLM\\" + Dependencies + legacy,
+                    "HKU\\" + Sid + "\\" + SellaNo.Installer.ResumeGate.LastApplyKeyPath })
+                    Assert.Contains(removed, saved, StringComparer.OrdinalIgnoreCase);
             }
             finally
             {
                 Directory.Delete(temp, true);
+                if (Directory.Exists(cache)) Directory.Delete(cache, true);
                 if (backup != null) Directory.Delete(backup, true);
             }
         }

@@ -112,9 +112,6 @@ namespace CalmeNia.Recovery
                 string source;
                 installRoot = InstallRootResolver.Resolve(recorded, InstallRootResolver.ServiceImagePaths(), Directory.Exists, out source);
                 Log("Install root=" + (installRoot ?? "(none)") + "; source=" + source);
-                var products = RelatedProducts(RecoveryState.BackendUpgrade)
-                    .Concat(RelatedProducts(RecoveryState.DatabaseUpgrade)).Distinct().ToList();
-                Log("Related products=" + (products.Count == 0 ? "(none)" : string.Join(",", products)));
                 Backup(machine, "HKLM", PersistedSettings.KeyPath);
                 foreach (string service in ApplicationServices())
                     Backup(machine, "HKLM", ServicesKeyPath + "\\" + service);
@@ -126,6 +123,10 @@ namespace CalmeNia.Recovery
                                 using (var key = uninstall.OpenSubKey(name))
                                     if (key != null && RecoveryWorkflow.ContainsGuid(key.GetValue("BundleUpgradeCode"), RecoveryState.BundleUpgrade))
                                         Save(Snapshot(key, name), "HKLM(" + view + ")\\" + UninstallKeyPath + "\\" + name);
+                // Enumerated after the backup, so a failing query cannot leave the settings unsaved.
+                var products = RelatedProducts(RecoveryState.BackendUpgrade)
+                    .Concat(RelatedProducts(RecoveryState.DatabaseUpgrade)).Distinct().ToList();
+                Log("Related products=" + (products.Count == 0 ? "(none)" : string.Join(",", products)));
                 return products;
             }
         }
@@ -348,8 +349,25 @@ namespace CalmeNia.Recovery
                                 index.AddProvider(provider, Location(scope, dependencyRoot, DependenciesKeyPath + "\\" + provider),
                                     machineScope, key.GetValue("DisplayName") as string);
             foreach (var item in stateOnly)
-                if (index.IsBundleRemnant(item.Item2)) accepted.Add(Tuple.Create(item.Item1, item.Item2, item.Item3, false));
-                else Log("Kept state-only registration without a bundle dependency record: " + NewUninstallPolicy.DescribeKey(item.Item3));
+            {
+                if (!index.IsBundleRemnant(item.Item2))
+                {
+                    Log("Kept state-only registration without a bundle dependency record: " + NewUninstallPolicy.DescribeKey(item.Item3));
+                    continue;
+                }
+                try
+                {
+                    // Its own uninstall key and its own dependency record are the only owners allowed.
+                    index.RequireOnlyStateRemnants(item.Item2,
+                        new HashSet<string>(StringComparer.OrdinalIgnoreCase) { Location(scope, item.Item1, UninstallKeyPath + "\\" + item.Item2) },
+                        new HashSet<string>(StringComparer.OrdinalIgnoreCase) { Location(scope, dependencyRoot, DependenciesKeyPath + "\\" + item.Item2) });
+                    accepted.Add(Tuple.Create(item.Item1, item.Item2, item.Item3, false));
+                }
+                catch (InvalidOperationException ex)
+                {
+                    Log("Kept state-only registration: " + ex.Message + "; " + NewUninstallPolicy.DescribeKey(item.Item3));
+                }
+            }
             var recovering = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             var providers = new List<string>();
             foreach (var item in accepted)
