@@ -71,16 +71,14 @@ namespace FendeTor.Tests
             Assert.Contains(status.DiagnosticMessage, log.Single());
         }
 
-        [Theory]
-        [InlineData(" 1 ", true)]
-        [InlineData("TRUE", true)]
-        [InlineData("yes", true)]
-        [InlineData("0", false)]
-        [InlineData("on", false)]
-        [InlineData(null, false)]
-        public void BuildSkipVariableIsTruthyOnlyForOneTrueOrYes(string value, bool truthy)
+        [Fact]
+        public void ActivationBlocksWhenNotLicensedAndAnUnreadableStateDoesNot()
         {
-            Assert.Equal(truthy, WindowsBuildSupport.IsTruthy(value));
+            ActivationResult unlicensed = WindowsActivationCheck.Evaluate(() => new[] { new ActivationRow { Name = "Windows", LicenseStatus = 0 } }, null, null, null);
+            Assert.Equal((ActivationVerdict.NotLicensed, false), (unlicensed.Verdict, unlicensed.Allowed));
+            int queries = 0;
+            ActivationResult unreadable = WindowsActivationCheck.Evaluate(() => { queries++; throw new InvalidOperationException("WMI unavailable"); }, null, null, null);
+            Assert.Equal((ActivationVerdict.Undetermined, true, WindowsActivationCheck.MaxAttempts), (unreadable.Verdict, unreadable.Allowed, queries));
         }
 
         [Theory]

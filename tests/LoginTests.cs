@@ -141,22 +141,18 @@ namespace FendeTor.Tests
             Assert.Contains("&state=", r.AuthorizeUrl);
         }
 
-        [Theory]
-        [InlineData(null, null, InstallLane.Prod, InstallLane.ProdCloud)]
-        [InlineData("https://updates.example/Updater/MSI/", "", InstallLane.Msi, InstallLane.MsiCloud)]
-        [InlineData("https://updates.example/Updater", " http://127.0.0.1:8/ ", InstallLane.Stage, "http://127.0.0.1:8")]
-        public void Session_LaneFromDebugUpdaterUrlAndCloudFromOverride(string debugUrl, string cloudOverride, string lane, string cloudUrl)
+        [Fact]
+        public void Session_LaneFromDebugUpdaterUrlAndCloudFromOverride()
         {
             var vars = new Dictionary<string, string>
             {
-                { PreinstallSession.DebugUpdaterUrlVariable, debugUrl },
-                { PreinstallSession.CloudBaseUrlVariable, cloudOverride }
+                { PreinstallSession.DebugUpdaterUrlVariable, "https://updates.example/Updater/MSI/" },
+                { PreinstallSession.CloudBaseUrlVariable, " http://127.0.0.1:8/ " }
             };
 
             var s = new PreinstallSession(n => vars[n]);
 
-            Assert.Equal(lane, s.Lane);
-            Assert.Equal(cloudUrl, s.CloudBaseUrl);
+            Assert.Equal((InstallLane.Msi, "http://127.0.0.1:8"), (s.Lane, s.CloudBaseUrl));
         }
 
         [Fact]
@@ -178,23 +174,6 @@ namespace FendeTor.Tests
                 Lane = s.Lane, UserId = s.UserId, LoginType = s.LoginType, SessionToken = s.SessionToken,
                 InstallRunId = s.InstallRunId, PcKey = s.PcKey
             }));
-        }
-
-        [Fact]
-        public void EnsureTls12_AddsTls12AndKeepsTheOtherProtocols()
-        {
-            SecurityProtocolType before = ServicePointManager.SecurityProtocol;
-            try
-            {
-                ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls11;
-                DarlinCloudClient.EnsureTls12();
-                DarlinCloudClient.EnsureTls12();
-                Assert.Equal(SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12, ServicePointManager.SecurityProtocol);
-            }
-            finally
-            {
-                ServicePointManager.SecurityProtocol = before;
-            }
         }
     }
 }

@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using SellaNo.Installer;
 using SellaNo.Shared;
 using Xunit;
@@ -266,6 +268,39 @@ namespace FendeTor.Tests
         {
             Assert.Equal(lane, InstallLane.FromDebugUpdaterUrl(url));
             Assert.Equal("https://cloud-" + lane + ".example", InstallLane.ResolveCloudBaseUrl(null, lane));
+        }
+
+        [Fact]
+        public void FirstRunAddsOneApiLastAndStopsAtTheFirstFailingStep()
+        {
+            IList<FirstRunStep> steps = FirstRunPlan.Steps(@"C:\Darlin", "1.2.3", "5.0", "7");
+            Assert.Equal(new[] { "phase1", "tools", "machine", "msix", OneApiPayload.StepName }, steps.Select(step => step.Name));
+            var ran = new List<string>();
+            var status = new List<string>();
+            int exit = FirstRunPlan.Run(steps, step => { ran.Add(step.Name); return step.Name == "tools" ? 1641 : 0; },
+                (step, code) => status.Add(step + "=" + code), _ => { });
+            Assert.Equal((3010, "phase1 tools", "tools=3010"), (exit, string.Join(" ", ran), string.Join(" ", status)));
+        }
+
+        [Fact]
+        public void OneApiIsNeededForItsAiEnvironmentsAndAPartMustMatchSizeAndHash()
+        {
+            Assert.Equal(new[] { "7", " 8 ", "14" }, new[] { "1", "7", " 8 ", "07", "14", null }.Where(OneApiPayload.Needed));
+            OneApiPart part = OneApiPayload.Parts[1];
+            Assert.True(OneApiPayload.PartMatches(part, part.Size, " " + part.Sha256.ToUpperInvariant() + " "));
+            Assert.False(OneApiPayload.PartMatches(part, part.Size - 1, part.Sha256));
+            Assert.False(OneApiPayload.PartMatches(part, part.Size, OneApiPayload.Parts[0].Sha256));
+        }
+
+        [Fact]
+        public void FirstRunLogUploadRefusesAnUnsafeArchiveNameAndWritesOneHistoryLinePerFile()
+        {
+            Assert.Equal("{\"filename\":\"darlin™_20240305060708_firstrun.zip\",\"contentType\":\"application/zip\"}",
+                FirstRunLogUpload.RequestBody(FirstRunLogUpload.ArchiveName(new DateTime(2024, 3, 5, 6, 7, 8))));
+            Assert.Throws<ArgumentException>(() => FirstRunLogUpload.RequestBody("a\"b.zip"));
+            Assert.Equal("installer log history\tfirstrun\t2024-03-05T06:07:08.0000000Z\nCalmeNia-Install.log\t12\twhole\nskipped\tDarlinStart.log: missing\n",
+                FirstRunLogUpload.History(new DateTime(2024, 3, 5, 6, 7, 8, DateTimeKind.Utc),
+                    new[] { new KeyValuePair<string, long>("CalmeNia-Install.log", 12) }, new[] { "DarlinStart.log: missing" }));
         }
 
         [Fact]

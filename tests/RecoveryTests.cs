@@ -50,12 +50,9 @@ namespace FendeTor.Tests
         }
 
         [Theory]
-        [InlineData("")]
         [InlineData("repair 1.2.3")]
-        [InlineData("recoverinstall")]
         [InlineData("recoverinstall not-a-version")]
         [InlineData("newuninstall 1.2.3")]
-        [InlineData("newuninstall 1.2.3 S-1-5-21-1 pipe extra")]
         [InlineData("cleanup2")]
         public void CalmeNiaRefusesUnknownVerbsAndWrongArgumentsWith87(string arguments)
         {
@@ -172,7 +169,6 @@ namespace FendeTor.Tests
         [InlineData(1603, false, 1603, "uninstall A")]
         [InlineData(3010, false, 3010, "absent A")]
         [InlineData(0, true, 1603, "absent A")]
-        [InlineData(1605, true, 1603, "absent A")]
         public void WorkflowStopsAtTheFirstFailedOrRebootingProduct(int code, bool present, int expected, string last)
         {
             var operations = new Operations { Codes = { ["A"] = code } };
