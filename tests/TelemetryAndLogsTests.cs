@@ -97,8 +97,9 @@ namespace FendeTor.Tests
         [Fact]
         public void Start_MessageFallsBackForMissingFields()
         {
-            var line = DownloadTelemetryEvents.Start(new DownloadStartInfo { Url = "not a url", EdgeVendor = "akamai", TtfbMs = 7 }, DateTime.Now);
+            var line = DownloadTelemetryEvents.Start(new DownloadStartInfo { Url = "not a url", EdgeVendor = "akamai", TtfbMs = 7 }, new DateTime(2026, 12, 13, 8, 9, 10, 11));
             Assert.Equal("\"not a url connected over HTTP/? to ? (akamai, X-Cache ?) in 7 ms\"", Field(line, "message"));
+            Assert.Matches(@"^""2026-12-13T08:09:10\.011[+-]\d\d:\d\d""$", Field(line, "ts"));
             Assert.Contains("\"resolved_ips\":[],", line);
         }
 

@@ -1026,8 +1026,7 @@ namespace FendeTor
                         CustomDialog.ShowBlocked(string.Format(i18n.WixBootstrapper_RestartPendingDialogBody, BundleName), string.Format(i18n.WixBootstrapper_RestartPendingDialogTitle, BundleName), DialogButtonType.OK, DialogIconType.Error);
                     }
                     QuitAfterBlockedRunLogUpload(3010);
-                    if (isRecoveryInstall)
-                        return;
+                    return;
                 }
 
                 Engine.Log(LogLevel.Verbose, "Launching Burn frontend");

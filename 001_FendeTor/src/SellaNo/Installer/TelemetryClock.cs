@@ -11,10 +11,10 @@ namespace SellaNo.Installer
     {
         internal static string Iso8601Local(DateTime local)
         {
-            // Unspecified-kind values are treated as already local. The K specifier then prints
-            // the offset, for example +08:00.
+            // Unspecified-kind values are treated as already local. The zzz specifier then prints
+            // the local offset, for example +08:00.
             if (local.Kind == DateTimeKind.Utc) local = local.ToLocalTime();
-            return local.ToString("yyyy-MM-dd'T'HH:mm:ss.fffK", CultureInfo.InvariantCulture);
+            return local.ToString("yyyy-MM-dd'T'HH:mm:ss.fffzzz", CultureInfo.InvariantCulture);
         }
     }
 }

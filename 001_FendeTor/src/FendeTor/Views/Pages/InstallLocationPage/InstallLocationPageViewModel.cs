@@ -60,7 +60,7 @@ namespace FendeTor.Views.Pages.InstallLocationPage
         {
             public uint Version;
             public uint Size;
-            [MarshalAs(UnmanagedType.Bool)]
+            [MarshalAs(UnmanagedType.U1)]
             public bool IncursSeekPenalty;
         }
 
