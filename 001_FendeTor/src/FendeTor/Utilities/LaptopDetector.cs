@@ -57,11 +57,13 @@ namespace FendeTor.Utilities
             try
             {
                 // 查詢 Win32_VideoController 獲取 GPU 名稱
-                ManagementObjectSearcher searcher = new ManagementObjectSearcher(
+                using ManagementObjectSearcher searcher = new ManagementObjectSearcher(
                     "SELECT * FROM Win32_VideoController");
+                using ManagementObjectCollection gpus = searcher.Get();
 
-                foreach (ManagementObject gpu in searcher.Get())
+                foreach (ManagementObject gpu in gpus)
                 {
+                    using var disposeGpu = gpu;
                     string gpuName = gpu["Name"]?.ToString() ?? "";
 
                     // 過濾掉 Intel（Arc 除外）
@@ -194,11 +196,13 @@ namespace FendeTor.Utilities
             try
             {
                 // 使用 Win32_SystemEnclosure 判斷機殼類型
-                ManagementObjectSearcher searcher = new ManagementObjectSearcher(
+                using ManagementObjectSearcher searcher = new ManagementObjectSearcher(
                     "SELECT * FROM Win32_SystemEnclosure");
+                using ManagementObjectCollection enclosures = searcher.Get();
 
-                foreach (ManagementObject obj in searcher.Get())
+                foreach (ManagementObject obj in enclosures)
                 {
+                    using var disposeObj = obj;
                     // ChassisTypes 值含義:
                     // 3-7: Desktop (桌上型)
                     // 8, 9, 10, 14, 30, 31, 32: Laptop (手提電腦)

@@ -105,6 +105,7 @@ namespace FendeTor.Views.Dialogs
                 };
 
                 _ellipsisTimer.Start();
+                Closed += (s, e) => _ellipsisTimer.Stop();
             }
         }
          

@@ -112,7 +112,7 @@ namespace FendeTor.Views.Pages.FinishPage
                         await stream.WriteAsync(bodyBytes, 0, bodyBytes.Length);
                     }
 
-                    request.GetResponseAsync();
+                    using (await request.GetResponseAsync()) { }
                 }
                 catch (Exception ex)
                 {

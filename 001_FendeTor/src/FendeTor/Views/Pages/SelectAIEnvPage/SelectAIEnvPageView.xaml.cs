@@ -216,7 +216,7 @@ namespace FendeTor.Views.Pages.SelectAIEnvPage
         /// </summary>
         private static bool checkNVIDIADriverVersion()
         {
-            System.Diagnostics.Process process = new System.Diagnostics.Process();
+            using System.Diagnostics.Process process = new System.Diagnostics.Process();
             process.StartInfo = new System.Diagnostics.ProcessStartInfo
             {
                 FileName = @"C:\\Windows\\Sysnative\\nvidia-smi.exe",
