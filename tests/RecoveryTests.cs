@@ -22,7 +22,7 @@ namespace FendeTor.Tests
             {
                 string output = AppDomain.CurrentDomain.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar);
                 string configuration = new DirectoryInfo(output).Parent.Name;
-                return Path.GetFullPath(Path.Combine(output, "..", "..", "..", "..", "002_SellaNo", "bin", configuration, "net48", "CalmeNia.exe"));
+                return Path.GetFullPath(Path.Combine(output, "..", "..", "..", "..", "SellaNo", "bin", configuration, "net48", "CalmeNia.exe"));
             }
         }
 
