@@ -89,7 +89,7 @@ namespace FendeTor
                 }
 
                 // 解析為 ulong（ProcessorId 是 16 位的 16 進位字串）
-                if (!ulong.TryParse(processorId, System.Globalization.NumberStyles.HexNumber, System.Globalization.CultureInfo.InvariantCulture, out var processorIdValue))
+                if (!ulong.TryParse(processorId, NumberStyles.HexNumber, CultureInfo.InvariantCulture, out var processorIdValue))
                 {
                     Console.WriteLine("ProcessorId 格式無法解析");
                     Environment.Exit(0);
@@ -99,7 +99,7 @@ namespace FendeTor
                 // 計算 EAX
                 uint eax = (uint)(processorIdValue & 0xFFFFFFFF);
 
-                uint step = (eax) & 0xF;
+                uint step = eax & 0xF;
                 uint baseModel = (eax >> 4) & 0xF;
                 uint baseFamily = (eax >> 8) & 0xF;
                 uint extModel = (eax >> 16) & 0xF;
@@ -111,7 +111,7 @@ namespace FendeTor
 
                 uint model;
                 if (baseFamily == 0x6 || baseFamily == 0xF)
-                    model = (uint)((extModel << 4) + baseModel);
+                    model = (extModel << 4) + baseModel;
                 else
                     model = baseModel;
 
@@ -130,7 +130,7 @@ namespace FendeTor
 
                 return isValidCPU;
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
                 Console.WriteLine("檢查失敗: " + ex.Message);
                 return false;
@@ -141,7 +141,7 @@ namespace FendeTor
         /// Returns the property of the first instance as a string. It returns null when the class
         /// has no instances or the value is null.
         /// </summary>
-        private static String GetWmi(string wmiClass, string property)
+        private static string GetWmi(string wmiClass, string property)
         {
             using (var searcher = new ManagementObjectSearcher("SELECT " + property + " FROM " + wmiClass))
             using (var results = searcher.Get())
@@ -159,13 +159,13 @@ namespace FendeTor
             string version=Engine.StringVariables.Contains("WixBundleVersion") ? Engine.StringVariables["WixBundleVersion"] : "unknown";
 
             string programData = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
-            string wondersPath = Path.Combine(programData, "SellaNo");
+            string sellaNoPath = Path.Combine(programData, "SellaNo");
 
-            if (!Directory.Exists(wondersPath))
+            if (!Directory.Exists(sellaNoPath))
             {
                 try
                 {
-                    Directory.CreateDirectory(wondersPath);
+                    Directory.CreateDirectory(sellaNoPath);
                 }
                 catch
                 {
@@ -173,7 +173,7 @@ namespace FendeTor
                 }
             }
 
-            return wondersPath + "\\SellaNoInstaller-" + version + ".exe";
+            return sellaNoPath + "\\SellaNoInstaller-" + version + ".exe";
         }
 
         /// <summary>
@@ -267,9 +267,9 @@ namespace FendeTor
 
             try
             {
-                using (var searcher = new System.Management.ManagementObjectSearcher("SELECT Manufacturer, Model FROM Win32_ComputerSystem"))
+                using (var searcher = new ManagementObjectSearcher("SELECT Manufacturer, Model FROM Win32_ComputerSystem"))
                 {
-                    foreach (System.Management.ManagementObject obj in searcher.Get())
+                    foreach (ManagementObject obj in searcher.Get())
                     {
                         manufacturer = obj["Manufacturer"]?.ToString() ?? "";
                         model = obj["Model"]?.ToString() ?? "";
@@ -327,9 +327,9 @@ namespace FendeTor
         /// </summary>
         private bool checkGPU()
         {
-            using (var searcher = new System.Management.ManagementObjectSearcher("select * from Win32_VideoController"))
+            using (var searcher = new ManagementObjectSearcher("select * from Win32_VideoController"))
             {
-                foreach (System.Management.ManagementObject obj in searcher.Get())
+                foreach (ManagementObject obj in searcher.Get())
                 {
                     string name = obj["Name"]?.ToString() ?? "";
                     string videoProcessor = obj["VideoProcessor"]?.ToString() ?? "";
@@ -453,22 +453,22 @@ namespace FendeTor
                 }
                 else
                 {
-                    string nomat = "CUDA Version not found.";
+                    string notFound = "CUDA Version not found.";
 
-                    Console.WriteLine(nomat);
+                    Console.WriteLine(notFound);
 
                     if (bDebug == true)
-                        MessageBox.Show(nomat);
+                        MessageBox.Show(notFound);
                 }
             }
             catch (Exception ex)
             {
-                string er = "Error running nvidia-smi: " + ex.Message;
+                string error = "Error running nvidia-smi: " + ex.Message;
 
-                Console.WriteLine(er);
+                Console.WriteLine(error);
 
                 if (bDebug == true)
-                    MessageBox.Show(er);
+                    MessageBox.Show(error);
             }        
 
             return false;
@@ -520,26 +520,26 @@ namespace FendeTor
         {
             Engine.Log(LogLevel.Standard, "RemoveCache start");
 
-            string wondersDnnPath = GetLocalCacheFile();
+            string cacheFile = GetLocalCacheFile();
 
-            if (wondersDnnPath != "")
+            if (cacheFile != "")
             {
                 try
                 {
-                    if (File.Exists(wondersDnnPath))
+                    if (File.Exists(cacheFile))
                     {
-                        File.Delete(wondersDnnPath);
-                        Engine.Log(LogLevel.Standard, $"RemoveCache Removed installer cache: {wondersDnnPath}");
+                        File.Delete(cacheFile);
+                        Engine.Log(LogLevel.Standard, $"RemoveCache Removed installer cache: {cacheFile}");
                     }
                 }
                 catch (Exception ex)
                 {
-                    Engine.Log(LogLevel.Error, $"Failed to remove installer cache \"{wondersDnnPath}\": {ex}");
+                    Engine.Log(LogLevel.Error, $"Failed to remove installer cache \"{cacheFile}\": {ex}");
                 }
             }
         }
 
-        private static bool bHasLangPack()
+        private static bool HasLangPack()
         {
             return true;
         }
@@ -547,7 +547,7 @@ namespace FendeTor
         private static bool InstallLangPack()
         {
 
-            if (bHasLangPack())
+            if (HasLangPack())
                 return true;
 
             try
@@ -620,7 +620,7 @@ namespace FendeTor
             LogPreCheckBlocked("cpu-architecture", dialogKey, Command.Display == Display.Full && !PreloadSilent);
             if (Command.Display == Display.Full && !PreloadSilent)
             {
-                var culture = System.Globalization.CultureInfo.GetCultureInfo(Engine.StringVariables.Contains("UICULTURE") ? Engine.StringVariables["UICULTURE"] : System.Globalization.CultureInfo.CurrentUICulture.Name);
+                var culture = CultureInfo.GetCultureInfo(Engine.StringVariables.Contains("UICULTURE") ? Engine.StringVariables["UICULTURE"] : CultureInfo.CurrentUICulture.Name);
                 CustomDialog.ShowBlocked(i18n.ResourceManager.GetString(dialogKey, culture), BundleName, DialogButtonType.OK, DialogIconType.Error);
             }
             QuitAfterBlockedRunLogUpload(cpu == InstallationCpu.Unknown ? 1603 : 1633);
@@ -664,7 +664,7 @@ namespace FendeTor
                 // at runtime are an entry contract violation, not a request to
                 // uninstall what a preload-aware script just installed.
                 Engine.Log(LogLevel.Error, "Preload install: another Darlin installation is already on this system; not uninstalling it.");
-                Engine.Quit(44);
+                Engine.Quit(PreloadGate.ExitOtherVersionInstalled);
             }
             else
             {
@@ -677,11 +677,11 @@ namespace FendeTor
                 // Only arguments that split into exactly two parts on '=' become engine variables.
                 // "NAME=a=b" has three parts and is silently ignored, and so is a bare switch such
                 // as "-debug".
-                string[] v3 = arg.Split('=');
-                if (v3.Length == 2)
+                string[] parts = arg.Split('=');
+                if (parts.Length == 2)
                 {
-                    string name = v3[0];
-                    string value = v3[1];
+                    string name = parts[0];
+                    string value = parts[1];
                     // The protection check depends on whether this is a preload run, so the same
                     // variable can be accepted on a normal run and rejected on a preload run.
                     if (PreloadPolicy.IsProtectedVariable(name, Preload.Preload))
@@ -729,7 +729,7 @@ namespace FendeTor
 
                 if (!createdNew)
                 {
-                    if (PreloadSilent) { Engine.Log(LogLevel.Standard, "Preload install: another installer instance is running; exit code " + 45.ToString() + "."); Environment.Exit(45); }
+                    if (PreloadSilent) { Engine.Log(LogLevel.Standard, "Preload install: another installer instance is running; exit code " + PreloadGate.ExitAlreadyRunning + "."); Environment.Exit(PreloadGate.ExitAlreadyRunning); }
                     Environment.Exit(0);
                 }
 
@@ -741,7 +741,7 @@ namespace FendeTor
                 bool skipVMCheck = skipAll || args.Any(f => f.Equals("-skipcheckvm", StringComparison.OrdinalIgnoreCase));
                 // Skipping the VM check also skips the virtualization check, because skipVMCheck
                 // already includes -skipcheck.
-                bool skipVIRTUALIZATIONCheck = skipVMCheck || args.Any(f => f.Equals("-skipcheckvirtualization", StringComparison.OrdinalIgnoreCase));
+                bool skipVirtualizationCheck = skipVMCheck || args.Any(f => f.Equals("-skipcheckvirtualization", StringComparison.OrdinalIgnoreCase));
                 bool skipMEMCheck = skipAll || args.Any(f => f.Equals("-skipcheckmem", StringComparison.OrdinalIgnoreCase));
                 bool skipGPUCheck = skipAll || args.Any(f => f.Equals("-skipcheckgpu", StringComparison.OrdinalIgnoreCase));
                 bool skipPSQLCheck = skipAll || args.Any(f => f.Equals("-skipcheckpsql", StringComparison.OrdinalIgnoreCase));
@@ -783,7 +783,7 @@ namespace FendeTor
                 if (!build.Allowed)
                 {
                     LogPreCheckBlocked("windows-build", "Wizard_OSVersion_NotSupport");
-                    CustomDialog.ShowBlocked(string.Format(i18n.Wizard_OSVersion_NotSupport), BundleName, DialogButtonType.OK, DialogIconType.None);
+                    CustomDialog.ShowBlocked(i18n.Wizard_OSVersion_NotSupport, BundleName, DialogButtonType.OK, DialogIconType.None);
                     QuitAfterBlockedRunLogUpload(3010);
                     return;
                 }
@@ -797,14 +797,14 @@ namespace FendeTor
                 {
                     // Block the interactive installer and log the VM probe result.
                     LogPreCheckBlocked("vm", "Wizard_VM_NotSupport");
-                    CustomDialog.ShowBlocked(string.Format(i18n.Wizard_VM_NotSupport), BundleName, DialogButtonType.OK, DialogIconType.None);
+                    CustomDialog.ShowBlocked(i18n.Wizard_VM_NotSupport, BundleName, DialogButtonType.OK, DialogIconType.None);
                     QuitAfterBlockedRunLogUpload(3010);
                     return;
                 }
 
                 string[] virtDetails = null;
-                bool virtOk = skipVIRTUALIZATIONCheck || CheckHardwareVirtualizationEnabled(out virtDetails);
-                LogPreCheck("virtualization", skipVIRTUALIZATIONCheck ? PreCheckLog.Skipped(FirstSkipFlag(args, "-skipcheck", "-skipcheckvm", "-skipcheckvirtualization")) : PreCheckLog.Result(virtOk), virtDetails);
+                bool virtOk = skipVirtualizationCheck || CheckHardwareVirtualizationEnabled(out virtDetails);
+                LogPreCheck("virtualization", skipVirtualizationCheck ? PreCheckLog.Skipped(FirstSkipFlag(args, "-skipcheck", "-skipcheckvm", "-skipcheckvirtualization")) : PreCheckLog.Result(virtOk), virtDetails);
                 if (!virtOk)
                 {
                     // Block the interactive installer and log the virtualization probe result.
@@ -838,7 +838,7 @@ namespace FendeTor
                     if (!activation.Allowed)
                     {
                         LogPreCheckBlocked("activation", "Wizard_Windows_Not_Activated");
-                        CustomDialog.ShowBlocked(string.Format(i18n.Wizard_Windows_Not_Activated), BundleName, DialogButtonType.OK, DialogIconType.None);
+                        CustomDialog.ShowBlocked(i18n.Wizard_Windows_Not_Activated, BundleName, DialogButtonType.OK, DialogIconType.None);
                         QuitAfterBlockedRunLogUpload(3010);
                         return;
                     }
@@ -870,7 +870,7 @@ namespace FendeTor
                     DiskThresholds diskThresholds = DiskSpaceCheck.ResolveGateThresholds(
                         v("DiskSizeCache"), v("DiskSizeInstallDestination"),
                         v("DiskSizeInstallDestinationCuda"), v("DiskSizeInstallDestinationRocm"),
-                        hasDiskNvidiaGpu, hasDiskAmdGpu, FendeTor.Views.WizardViewModel.ReadPreloadedAiType());
+                        hasDiskNvidiaGpu, hasDiskAmdGpu, WizardViewModel.ReadPreloadedAiType());
                     DiskSpaceResult disk = DiskSpaceCheck.Check(
                         diskThresholds,
                         InstallLocationPageViewModel.ProbeSsd,
@@ -898,14 +898,14 @@ namespace FendeTor
                             QuitAfterBlockedRunLogUpload(3010);
                             return;
                         }
-                        Engine.Log(LogLevel.Standard, "Pre-check disk: recheck requested by the player; attempt " + (++diskAttempt) + "");
+                        Engine.Log(LogLevel.Standard, "Pre-check disk: recheck requested by the player; attempt " + (++diskAttempt));
                         ResetBlockedRunLogUpload();
                         continue;
                     }
                     break;
                 }
 
-                if (!bHasLangPack())
+                if (!HasLangPack())
                 {
                     // Both the -s and /s spellings count as silent. In silent mode, a failed
                     // language-pack install blocks the run without a dialog.
@@ -975,8 +975,7 @@ namespace FendeTor
 
             Engine.Log(LogLevel.Standard, "Installer Version (WixBundleVersion): " + bundleVersion);   
 
-            var mode = bUninstall ? "Uninstall" : "Install";
-            Engine.Log(LogLevel.Standard, "Mode: " + mode);            
+            Engine.Log(LogLevel.Standard, "Mode: " + (bUninstall ? "Uninstall" : "Install"));            
 
             // An empty path means the ProgramData folder could not be created, so no cache copy is
             // made. Copy failures are swallowed so that caching never stops the install.
@@ -1014,18 +1013,18 @@ namespace FendeTor
             try
             {
                 Engine.CloseSplashScreen();
-                string nRebootPending = Engine.StringVariables["RebootPending"];
+                string rebootPending = Engine.StringVariables["RebootPending"];
 
                 // A pending reboot blocks only an interactive, non-uninstall run. The dialog
                 // appears only with full UI.
-                if (!PreloadSilent && !NewUninstallMode && !string.IsNullOrEmpty(nRebootPending) && nRebootPending != "0")
+                if (!PreloadSilent && !NewUninstallMode && !string.IsNullOrEmpty(rebootPending) && rebootPending != "0")
                 {
                     LogPreCheckBlocked("reboot-pending", "WixBootstrapper_RestartPendingDialogBody", Command.Display == Display.Full);
                     if (Command.Display == Display.Full)
                     {
                         CustomDialog.ShowBlocked(string.Format(i18n.WixBootstrapper_RestartPendingDialogBody, BundleName), string.Format(i18n.WixBootstrapper_RestartPendingDialogTitle, BundleName), DialogButtonType.OK, DialogIconType.Error);
                     }
-                    QuitAfterBlockedRunLogUpload(3010);
+                    QuitAfterBlockedRunLogUpload(ResumeGate.ExitCodeRestartRequired);
                     return;
                 }
 
@@ -1134,23 +1133,23 @@ namespace FendeTor
                 {
                     // The continuation is accepted only when RequireRecovered succeeds. Its
                     // failure goes to the catch below and quits with 1603.
-                    SellaNo.Installer.RecoveryState.RequireRecovered();
+                    RecoveryState.RequireRecovered();
                     isRecoveryInstall = true;
                     Engine.Log(LogLevel.Standard, "Recovery continuation verified; old MSI/bundle registration is absent.");
                     return false;
                 }
-                SellaNo.Installer.RecoveryState.RequireNoPerUserBundle();
+                RecoveryState.RequireNoPerUserBundle();
 
                 Engine.CloseSplashScreen();
                 // No is the default button. Declining quits with 1223, the Win32 code for a
                 // cancelled operation, the same code the catch below uses when the elevation
                 // prompt is declined.
-                if (System.Windows.MessageBox.Show(
+                if (MessageBox.Show(
                         "This will stop Darlin and remove its old installer registration so it can be reinstalled. The original installation directory (including local data/models) will be deleted where possible; locked files may remain. Back up important data and close other installers before continuing.\n\nContinue?",
-                        "Darlin installation recovery", System.Windows.MessageBoxButton.YesNo, System.Windows.MessageBoxImage.Warning,
-                        System.Windows.MessageBoxResult.No) != System.Windows.MessageBoxResult.Yes)
+                        "Darlin installation recovery", MessageBoxButton.YesNo, MessageBoxImage.Warning,
+                        MessageBoxResult.No) != MessageBoxResult.Yes)
                 {
-                    Engine.Quit(1223);
+                    Engine.Quit(UninstallOutcome.ElevationCancelledError);
                     return true;
                 }
 
@@ -1160,10 +1159,10 @@ namespace FendeTor
                 // receives the version and the source is relaunched afterwards.
                 if (!Version.TryParse(bundleVersion, out Version requestedVersion) || !File.Exists(source))
                     throw new InvalidOperationException("The new installer source/version is unavailable. Run a complete installer from a local directory.");
-                using (RegistryKey rk = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64))
-                using (RegistryKey wa = rk.OpenSubKey(@"SOFTWARE\SellaNo"))
+                using (RegistryKey machineKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64))
+                using (RegistryKey sellaNoKey = machineKey.OpenSubKey(@"SOFTWARE\SellaNo"))
                 {
-                    string oldLocation = wa == null ? null : wa.GetValue("InstallDestination") as string;
+                    string oldLocation = sellaNoKey == null ? null : sellaNoKey.GetValue("InstallDestination") as string;
                     // The trailing backslash stops a sibling folder from counting as inside. For
                     // example, an installer in "C:\App2\setup.exe" is not treated as inside
                     // "C:\App", while one in "C:\App\x\setup.exe" is.
@@ -1193,7 +1192,7 @@ namespace FendeTor
                 // the helper's exit code.
                 if (helperCode == 0)
                 {
-                    SellaNo.Installer.RecoveryState.RequireRecovered();
+                    RecoveryState.RequireRecovered();
                     Process.Start(new ProcessStartInfo(source, "-install -recoveredinstall") { UseShellExecute = true });
                 }
                 Engine.Quit(helperCode);
@@ -1203,10 +1202,10 @@ namespace FendeTor
             {
                 Engine.Log(LogLevel.Error, "Recovery startup failed: " + ex);
                 Engine.CloseSplashScreen();
-                if (Command.Display == Display.Full && !PreloadSilent) System.Windows.MessageBox.Show(ex.Message, "Darlin installation recovery", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Error);
+                if (Command.Display == Display.Full && !PreloadSilent) MessageBox.Show(ex.Message, "Darlin installation recovery", MessageBoxButton.OK, MessageBoxImage.Error);
                 // Quits with 1223 only when the failure was a Win32 cancellation. Every other
                 // failure quits with 1603.
-                Engine.Quit(ex is System.ComponentModel.Win32Exception w && w.NativeErrorCode == 1223 ? 1223 : 1603);
+                Engine.Quit(ex is System.ComponentModel.Win32Exception w && w.NativeErrorCode == UninstallOutcome.ElevationCancelledError ? UninstallOutcome.ElevationCancelledError : 1603);
                 return true;
             }
         }
@@ -1275,8 +1274,8 @@ namespace FendeTor
             int exitCode = PreloadGate.Decide(build.Allowed, diskUsed, isRebootPending);
             if (exitCode == 0) return true;
 
-            string gate = exitCode == 41 ? "windows-build"
-                        : exitCode == 42 ? "disk"
+            string gate = exitCode == PreloadGate.ExitWindowsBuildUnsupported ? "windows-build"
+                        : exitCode == PreloadGate.ExitDiskSpaceShort ? "disk"
                         : "reboot-pending";
             Engine.Log(LogLevel.Standard, "Preload gate blocked: gate=" + gate + ", exit code " + exitCode + " (no dialog, no upload).");
             Engine.Quit(exitCode);
@@ -1328,7 +1327,7 @@ namespace FendeTor
             if (RecoverySwitch("-recoverinstall", "/recoverinstall", "-recoveredinstall", "/recoveredinstall", "-resumeinstall", "/resumeinstall") ||
                 Command.Action == LaunchAction.Layout || Command.Action == LaunchAction.Cache) return false;
             if (IsExplicitUninstallRequest()) return true;
-            InstalledTargets targets = SellaNo.Installer.RecoveryState.FindInstalledTargets(message => Engine.Log(LogLevel.Standard, message));
+            InstalledTargets targets = RecoveryState.FindInstalledTargets(message => Engine.Log(LogLevel.Standard, message));
             NewUninstallLeftoverOnly = targets == InstalledTargets.MsiOnly;
             return targets != InstalledTargets.None;
         }
@@ -1338,7 +1337,7 @@ namespace FendeTor
         /// the user phases. The outcome is classified from the helper result, whether elevation was
         /// declined, and whether a registration still remains afterwards.
         /// </summary>
-        internal async Task<SellaNo.Installer.UninstallOutcomeKind> RunNewUninstallAsync()
+        internal async Task<UninstallOutcomeKind> RunNewUninstallAsync()
         {
             string helper = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "Recovery", "CalmeNia.exe");
             string version = Engine.StringVariables["WixBundleVersion"];
@@ -1348,12 +1347,10 @@ namespace FendeTor
             bool elevationDeclined = false;
             await RunUninstallPhaseAsync("Machine cleanup", () =>
             {
-                bool declined;
-                helperCompleted = RunUninstallHelper(helper, "newuninstall " + version + " " + sid, out declined);
-                elevationDeclined = declined;
+                helperCompleted = RunUninstallHelper(helper, "newuninstall " + version + " " + sid, out elevationDeclined);
             });
             // MSIX and profile cleanup run in this user's own process, outside the elevated helper.
-            if (SellaNo.Installer.UninstallOutcome.CleanUserScope(helperCompleted))
+            if (UninstallOutcome.CleanUserScope(helperCompleted))
             {
                 ReportNewUninstallProgress(85);
                 await RunUninstallPhaseAsync("User MSIX", () => RunUserCleanup(false));
@@ -1362,9 +1359,9 @@ namespace FendeTor
                 ReportNewUninstallProgress(98);
             }
             else Engine.Log(LogLevel.Standard, "NEW uninstall phase skipped: User MSIX, user data and shortcuts: machine cleanup did not complete.");
-            bool remains = SellaNo.Installer.RecoveryState.HasInstalledTargets(message => Engine.Log(LogLevel.Error, message));
+            bool remains = RecoveryState.HasInstalledTargets(message => Engine.Log(LogLevel.Error, message));
             Engine.Log(LogLevel.Standard, "New uninstall remaining Bundle/MSI registration=" + remains);
-            SellaNo.Installer.UninstallOutcomeKind outcome = SellaNo.Installer.UninstallOutcome.Classify(
+            UninstallOutcomeKind outcome = UninstallOutcome.Classify(
                 helperCompleted, elevationDeclined, remains);
             Engine.Log(LogLevel.Standard, "New uninstall outcome=" + outcome);
             return outcome;
@@ -1393,11 +1390,11 @@ namespace FendeTor
                 return;
             }
             steps.Run("Remove invoking-user Darlin preferences", () =>
-                Microsoft.Win32.Registry.CurrentUser.DeleteSubKeyTree(@"Software\sellano\darlin", false));
+                Registry.CurrentUser.DeleteSubKeyTree(@"Software\sellano\darlin", false));
             // The first path reaches LocalLow by going up one level from Roaming AppData.
             // GetFullPath collapses the "..".
             string[] userPaths = new string[] {
-                Path.GetFullPath(Path.Combine(new string[] { Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "..", "LocalLow", "Sellano", "Darlin" })),
+                Path.GetFullPath(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "..", "LocalLow", "Sellano", "Darlin")),
                 Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Sellano")
             };
             foreach (string path in userPaths)
@@ -1406,7 +1403,7 @@ namespace FendeTor
                 Environment.GetFolderPath(Environment.SpecialFolder.Programs), "Sellano", "Darlin.lnk")));
             steps.Run("Remove Desktop shortcut", () => File.Delete(Path.Combine(
                 Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), "Darlin.lnk")));
-            steps.Run("Remove first-run completion mark", () => Microsoft.Win32.Registry.CurrentUser.DeleteSubKeyTree(@"Software\SellaNo\FirstRun", false));
+            steps.Run("Remove first-run completion mark", () => Registry.CurrentUser.DeleteSubKeyTree(@"Software\SellaNo\FirstRun", false));
         }
 
         private bool RunUninstallHelper(string helper, string arguments, out bool elevationDeclined)
@@ -1446,7 +1443,7 @@ namespace FendeTor
                 {
                     // Code 1223 from the runas launch means the UAC prompt was declined. It is
                     // reported separately so the outcome can say nothing was changed.
-                    elevationDeclined = error is System.ComponentModel.Win32Exception native && native.NativeErrorCode == 1223;
+                    elevationDeclined = error is System.ComponentModel.Win32Exception native && native.NativeErrorCode == UninstallOutcome.ElevationCancelledError;
                     Engine.Log(LogLevel.Error, "NEW uninstall helper skipped after failure: " + error);
                     if (elevationDeclined)
                         Engine.Log(LogLevel.Standard, "NEW uninstall elevation was declined; nothing was changed.");
@@ -1499,7 +1496,7 @@ namespace FendeTor
         {
             // Waits at most 10000 ms (10 s) for the upload before quitting. A null task or an
             // unfinished upload does not stop the quit.
-            bool finished = InstallerErrorFeedback.WaitBounded(_blockedRunLogUpload, 10000);
+            bool finished = InstallerErrorFeedback.WaitBounded(_blockedRunLogUpload, InstallerErrorFeedback.BlockedUploadWaitMilliseconds);
             if (!finished)
                 Engine.Log(LogLevel.Standard, "Blocked run log upload not finished; leaving it to the next launch.");
             Engine.Quit(exitCode);
@@ -1550,7 +1547,7 @@ namespace FendeTor
                 try
                 {
                     var result = await InstallerLogUploader.UploadPendingAsync(
-                        tempDirectory, windowsTemp, mainLog, endpoint, System.Threading.CancellationToken.None)
+                        tempDirectory, windowsTemp, mainLog, endpoint, CancellationToken.None)
                         .ConfigureAwait(false);
                     // Nothing pending and outbound disabled are both normal results and are logged
                     // at Standard level.
