@@ -7,15 +7,15 @@ using File = System.IO.File;
 /// Creates and removes .lnk shortcuts in a Start Menu subfolder and on the desktop for the current
 /// user, through the Windows Script Host COM shell.
 /// </summary>
-public  static class ShortcutManager
+public static class ShortcutManager
 {
     public static void CreateStartMenuShortcut(string exePath, string shortcutName, string subFolderName, string description = "")
     {
         // Programs is the current user's Start Menu Programs folder, not the all-users one, so the
         // shortcut is visible only to the installing user.
-        string studioStartMenuDirectory = Environment.GetFolderPath(Environment.SpecialFolder.Programs);
+        string programsDirectory = Environment.GetFolderPath(Environment.SpecialFolder.Programs);
 
-        string companyFolderStartMenuDirectory = Path.Combine(studioStartMenuDirectory, subFolderName);
+        string companyFolderStartMenuDirectory = Path.Combine(programsDirectory, subFolderName);
         Console.WriteLine("StartMenu Path " + companyFolderStartMenuDirectory);
         // CreateDirectory also makes any missing parent folders, and it does nothing if the folder
         // already exists.
@@ -25,7 +25,7 @@ public  static class ShortcutManager
         }
 
         // The ".lnk" extension is added here, so callers pass the shortcut name without it.
-        string shortcutPath = System.IO.Path.Combine(companyFolderStartMenuDirectory, shortcutName + ".lnk");
+        string shortcutPath = Path.Combine(companyFolderStartMenuDirectory, shortcutName + ".lnk");
 
         WshShell shell = new WshShell();
         IWshShortcut shortcut = (IWshShortcut)shell.CreateShortcut(shortcutPath);
@@ -33,15 +33,15 @@ public  static class ShortcutManager
         shortcut.TargetPath = exePath;                 // The path of the file that will be launched when the shortcut is run
         // The shortcut starts in the exe's own folder, so relative paths in the application
         // resolve as they do when the exe is launched directly.
-        shortcut.WorkingDirectory = System.IO.Path.GetDirectoryName(exePath);
+        shortcut.WorkingDirectory = Path.GetDirectoryName(exePath);
         shortcut.Save();
     }
 
     public static void DeleteStartMenuShortcut(string shortcutName, string subFolderName)
     {
-        string studioStartMenuDirectory = Environment.GetFolderPath(Environment.SpecialFolder.Programs);
+        string programsDirectory = Environment.GetFolderPath(Environment.SpecialFolder.Programs);
 
-        string companyFolderStartMenuDirectory = Path.Combine(studioStartMenuDirectory, subFolderName);
+        string companyFolderStartMenuDirectory = Path.Combine(programsDirectory, subFolderName);
 
         var shortcutFilename = shortcutName + ".lnk";
         string filepath = Path.Combine(companyFolderStartMenuDirectory, shortcutFilename);
@@ -78,12 +78,12 @@ public  static class ShortcutManager
         string desktopDirectory = Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory);
 
         Console.WriteLine("Desktop Path " + desktopDirectory);
-        string shortcutPath = System.IO.Path.Combine(desktopDirectory, shortcutName + ".lnk");
+        string shortcutPath = Path.Combine(desktopDirectory, shortcutName + ".lnk");
         WshShell shell = new WshShell();
         IWshShortcut shortcut = (IWshShortcut)shell.CreateShortcut(shortcutPath);
         shortcut.Description = description; // The description of the shortcut
         shortcut.TargetPath = exePath;                 // The path of the file that will be launched when the shortcut is run
-        shortcut.WorkingDirectory = System.IO.Path.GetDirectoryName(exePath);
+        shortcut.WorkingDirectory = Path.GetDirectoryName(exePath);
         shortcut.Save();
     }
 

@@ -24,7 +24,7 @@ namespace FendeTor
         /// </summary>
         public override FeatureState? PlanMsiFeature(LaunchAction launchAction, string packageId, string featureId)
         {
-		    if (packageId == "Backend") return FeatureState.Local;
+            if (packageId == "Backend") return FeatureState.Local;
             return null;
         }
 
