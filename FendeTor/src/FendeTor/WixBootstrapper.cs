@@ -259,7 +259,7 @@ namespace FendeTor
         /// Returns true for a physical machine and false for a VM. A WMI failure also returns
         /// false, so it blocks, with the error recorded in the details.
         /// </summary>
-        private bool CheckIsVM(out string[] details)
+        private bool IsPhysicalMachine(out string[] details)
         {
             string manufacturer = "";
             string model = "";
@@ -789,9 +789,9 @@ namespace FendeTor
                 }
 
                 string[] vmDetails = null;
-                // CheckIsVM returns true for a physical machine. A skipped check leaves vmDetails
+                // IsPhysicalMachine returns true for a physical machine. A skipped check leaves vmDetails
                 // null, which is logged with no details.
-                bool vmOk = skipVMCheck || CheckIsVM(out vmDetails);
+                bool vmOk = skipVMCheck || IsPhysicalMachine(out vmDetails);
                 LogPreCheck("vm", skipVMCheck ? PreCheckLog.Skipped(FirstSkipFlag(args, "-skipcheck", "-skipcheckvm")) : PreCheckLog.Result(vmOk), vmDetails);
                 if (!vmOk)
                 {
@@ -1116,7 +1116,7 @@ namespace FendeTor
             {
                 // The global recovery mutex is checked before the switches. Any launch, with or
                 // without recovery switches, fails while another recovery is running.
-                if (Mutex.TryOpenExisting(@"Global\SellaNo.InstallRecovery", out Mutex active))
+                if (Mutex.TryOpenExisting(RecoveryState.MutexName, out Mutex active))
                 {
                     active.Dispose();
                     throw new InvalidOperationException("Another Darlin recovery is running. Wait for it to finish.");
@@ -1160,7 +1160,7 @@ namespace FendeTor
                 if (!Version.TryParse(bundleVersion, out Version requestedVersion) || !File.Exists(source))
                     throw new InvalidOperationException("The new installer source/version is unavailable. Run a complete installer from a local directory.");
                 using (RegistryKey machineKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64))
-                using (RegistryKey sellaNoKey = machineKey.OpenSubKey(@"SOFTWARE\SellaNo"))
+                using (RegistryKey sellaNoKey = machineKey.OpenSubKey(CalmeNia.Recovery.PersistedSettings.KeyPath))
                 {
                     string oldLocation = sellaNoKey == null ? null : sellaNoKey.GetValue("InstallDestination") as string;
                     // The trailing backslash stops a sibling folder from counting as inside. For
@@ -1482,7 +1482,7 @@ namespace FendeTor
                         .ConfigureAwait(false);
                     // An upload refused because outbound traffic is off is logged as a normal
                     // result, not as an error.
-                    Engine.Log(result.Succeeded || result.Code == "OUTBOUND_DISABLED" ? LogLevel.Standard : LogLevel.Error,
+                    Engine.Log(result.Succeeded || result.Code == InstallerLogUploadResult.OutboundDisabledCode ? LogLevel.Standard : LogLevel.Error,
                         "Blocked run log upload result: " + result.Code + " - " + result.Message);
                 }
                 catch (Exception error)
@@ -1551,7 +1551,7 @@ namespace FendeTor
                         .ConfigureAwait(false);
                     // Nothing pending and outbound disabled are both normal results and are logged
                     // at Standard level.
-                    Engine.Log(result.Succeeded || result.Code == "NOTHING_PENDING" || result.Code == "OUTBOUND_DISABLED"
+                    Engine.Log(result.Succeeded || result.Code == "NOTHING_PENDING" || result.Code == InstallerLogUploadResult.OutboundDisabledCode
                         ? LogLevel.Standard : LogLevel.Error,
                         "Installer log history upload result: " + result.Code + " - " + result.Message);
                 }

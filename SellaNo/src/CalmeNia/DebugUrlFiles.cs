@@ -60,12 +60,11 @@ namespace CalmeNia
         {
             // The updater file is always handled before the Kemo file, and a failure in the first
             // does not stop the second.
-            var results = new List<DebugUrlResult>
+            return new List<DebugUrlResult>
             {
                 ApplyOne(homeDirectory, UpdaterFileName, updaterUrl, log),
                 ApplyOne(homeDirectory, KemoFileName, kemoUrl, log)
             };
-            return results;
         }
 
         private static DebugUrlResult ApplyOne(string homeDirectory, string name, string value, Action<string> log)

@@ -257,7 +257,7 @@ namespace CalmeNia.Recovery
                             bool created;
                             // A machine-wide named mutex lets only one recovery run at a time,
                             // across sessions as well.
-                            using (var mutex = new System.Threading.Mutex(true, @"Global\SellaNo.InstallRecovery", out created))
+                            using (var mutex = new System.Threading.Mutex(true, RecoveryState.MutexName, out created))
                             {
                                 if (!created)
                                 {
@@ -336,7 +336,7 @@ namespace CalmeNia.Recovery
                 // Only Recovery.log and files ending in "-uninstall.log" are copied. An MSI log is
                 // renamed by its prefix, for example "X-uninstall.log" becomes
                 // "CalmeNia-NewUninstall-msi-X.log".
-                if (string.Equals(file, "Recovery.log", StringComparison.OrdinalIgnoreCase))
+                if (string.Equals(file, InstallRecovery.LogName, StringComparison.OrdinalIgnoreCase))
                     target = RecoveryLogName;
                 else if (file.EndsWith(MsiLogSuffix, StringComparison.OrdinalIgnoreCase))
                     target = MsiLogName(file.Substring(0, file.Length - MsiLogSuffix.Length));

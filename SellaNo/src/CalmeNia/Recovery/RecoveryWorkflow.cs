@@ -6,6 +6,7 @@ using System.Linq;
 using System.Security.AccessControl;
 using System.Security.Principal;
 using System.Xml.Linq;
+using SellaNo.Installer;
 
 namespace CalmeNia.Recovery {
     internal static class RecoveryWorkflow {
@@ -13,26 +14,26 @@ namespace CalmeNia.Recovery {
             // CheckIdle is repeated before every long step so a busy machine aborts the run
             // between steps rather than midway through one.
             operations.CheckIdle();
-            var files = operations.PrepareAndBackup();
+            var products = operations.PrepareAndBackup();
             operations.CheckIdle();
             operations.StopApplication();
             operations.VerifyApplicationStopped();
             operations.CheckIdle();
             operations.TryRemoveInstallDirectory();
-            foreach (var item in files) {
+            foreach (var product in products) {
                 operations.CheckIdle();
-                int code = operations.Uninstall(item);
+                int code = operations.Uninstall(product);
                 // 1605 and 3010 are accepted here as non-failures; any other nonzero code stops
                 // the workflow at once and is returned unchanged to the caller, leaving the
                 // remaining items untouched.
-                if (code != 0 && code != 1605 && code != 3010) return code;
+                if (code != 0 && code != 1605 && code != InstallRecovery.ERROR_SUCCESS_REBOOT_REQUIRED) return code;
                 // Even an accepted exit code is not trusted alone: the product must be verifiably
                 // gone, otherwise the generic failure 1603 is returned.
-                if (!operations.IsAbsent(item)) return 1603;
+                if (!operations.IsAbsent(product)) return InstallRecovery.ERROR_INSTALL_FAILURE;
                 // A 3010 result stops further items only after absence is confirmed, so the caller
                 // gets 3010 while the later packages, bundle registration and final checks are
                 // deferred.
-                if (code == 3010) return 3010;
+                if (code == InstallRecovery.ERROR_SUCCESS_REBOOT_REQUIRED) return code;
             }
             operations.CheckIdle();
             operations.VerifyNoProducts();
@@ -217,11 +218,11 @@ namespace CalmeNia.Recovery {
             if (!Guid.TryParseExact(id, "B", out parsed)) return false;
             object upgrade = read("BundleUpgradeCode");
             // A missing upgrade code is tolerated, but a present one must include this code.
-            if (upgrade != null && !RecoveryWorkflow.ContainsGuid(upgrade, "{AC693919-80DF-4B2A-B7EE-B4653E7E92C1}")) return false;
+            if (upgrade != null && !RecoveryWorkflow.ContainsGuid(upgrade, RecoveryState.BundleUpgrade)) return false;
             string provider = read("BundleProviderKey") as string;
             // Likewise a present provider key must name this same bundle.
             if (read("BundleProviderKey") != null && !RecoveryWorkflow.SameGuid(provider, id)) return false;
-            if (!string.Equals(read("DisplayName") as string, "darlin™", StringComparison.OrdinalIgnoreCase)) return false;
+            if (!string.Equals(read("DisplayName") as string, RecoveryDependencyIndex.BundleDisplayName, StringComparison.OrdinalIgnoreCase)) return false;
             string publisher = read("Publisher") as string;
             if (publisher != "Wonder AI" && publisher != "LORVATIX TEK.") return false;
             string bundleVersion = read("BundleVersion") as string;
@@ -270,13 +271,13 @@ namespace CalmeNia.Recovery {
             var steps = new UninstallSteps(log); string recoveryDirectory = null; Version version;
             // Exit 87 signals bad arguments: four or five are required, with a parseable version
             // in the third.
-            if ((args.Length != 4 && args.Length != 5) || !Version.TryParse(args[2], out version)) return 87;
+            if ((args.Length != 4 && args.Length != 5) || !Version.TryParse(args[2], out version)) return InstallRecovery.ERROR_INVALID_PARAMETER;
             var progress = UninstallProgressPipe.Connect(args.Length == 5 ? args[4] : null, steps.Write);
             using (progress) steps.Run("Machine uninstall", delegate {
                                 bool acquired;
                                 // The machine-wide mutex keeps two recovery or uninstall runs from
                                 // working at once; failing to acquire it counts as a failed step.
-                                using (var mutex = new System.Threading.Mutex(true, @"Global\SellaNo.InstallRecovery", out acquired)) {
+                                using (var mutex = new System.Threading.Mutex(true, RecoveryState.MutexName, out acquired)) {
                                     if (!acquired) throw new InvalidOperationException("Another recovery/uninstall is running; machine cleanup skipped.");
                                     try {
                                         using (var recovery = new InstallRecovery(version, steps.Write)) {
@@ -292,7 +293,7 @@ namespace CalmeNia.Recovery {
             else RecoveryLogExport.Copy(recoveryDirectory, Path.GetTempPath(), steps.Write);
             steps.Write("New uninstall finished; outer failed steps=" + steps.Failures + ". See component warnings and Recovery.log for residuals.");
             // Any failed outer step turns the exit code into 1603.
-            return steps.Failures == 0 ? 0 : 1603;
+            return steps.Failures == 0 ? 0 : InstallRecovery.ERROR_INSTALL_FAILURE;
         }
     }
 
@@ -381,10 +382,10 @@ namespace CalmeNia.Recovery {
         }
         internal void RequireOnlyStateRemnants(string dependent, ISet<string> allowedLocations, ISet<string> allowedProviderLocations = null) {
             string id = Identity(dependent);
-            HashSet<string> registrations, providers;
-            if (registrationLocations.TryGetValue(id, out registrations)) foreach (var location in registrations) if (!allowedLocations.Contains(location))
+            HashSet<string> registeredLocations, providerLocations;
+            if (registrationLocations.TryGetValue(id, out registeredLocations)) foreach (var location in registeredLocations) if (!allowedLocations.Contains(location))
                 throw new InvalidOperationException("State-only dependent has another registered owner: " + dependent + "; " + location);
-            if (this.providers.TryGetValue(id, out providers)) foreach (var location in providers) if (allowedProviderLocations == null || !allowedProviderLocations.Contains(location))
+            if (providers.TryGetValue(id, out providerLocations)) foreach (var location in providerLocations) if (allowedProviderLocations == null || !allowedProviderLocations.Contains(location))
                 throw new InvalidOperationException("State-only dependent still has an unverified provider: " + dependent + "; " + location);
         }
         /// <summary>
