@@ -13,11 +13,11 @@ namespace SellaNo.Installer
         internal const string EntropyString = "Sellano/darlin/registrar-handoff/v1";
 
         /// <summary>
-        /// Must stay byte-equal to EntropyString; data protected with one entropy only unprotects
-        /// with the same bytes.
+        /// The UTF-8 bytes of EntropyString; data protected with one entropy only unprotects with
+        /// the same bytes.
         /// </summary>
         internal static readonly byte[] Entropy =
-            Encoding.UTF8.GetBytes("Sellano/darlin/registrar-handoff/v1");
+            Encoding.UTF8.GetBytes(EntropyString);
 
         internal static byte[] Protect(byte[] plain)
         {

@@ -70,7 +70,7 @@ namespace SellaNo.Installer
             if (r == null) { return "record"; }
             // The handoff accepts only the stage and prod lanes, so a record for the msi lane is
             // refused with "lane". PcKey is never checked and may be empty.
-            if (r.Lane != "stage" && r.Lane != "prod") { return "lane"; }
+            if (r.Lane != InstallLane.Stage && r.Lane != InstallLane.Prod) { return "lane"; }
             if (string.IsNullOrWhiteSpace(r.UserId)) { return "user_id"; }
             if (r.LoginType != "google" && r.LoginType != "discord") { return "login_type"; }
             if (string.IsNullOrWhiteSpace(r.SessionToken)) { return "session.token"; }
@@ -88,9 +88,7 @@ namespace SellaNo.Installer
             List<KeyValuePair<string, object>> session = new List<KeyValuePair<string, object>>();
             session.Add(new KeyValuePair<string, object>("token", r.SessionToken));
             List<KeyValuePair<string, object>> doc = new List<KeyValuePair<string, object>>();
-            // Version is written as the literal 1 rather than the Version constant; the two must
-            // be changed together.
-            doc.Add(new KeyValuePair<string, object>("version", 1));
+            doc.Add(new KeyValuePair<string, object>("version", Version));
             doc.Add(new KeyValuePair<string, object>("lane", r.Lane));
             doc.Add(new KeyValuePair<string, object>("user_id", r.UserId));
             doc.Add(new KeyValuePair<string, object>("login_type", r.LoginType));

@@ -75,8 +75,7 @@ namespace SellaNo.Shared {
         /// success and the restart codes always pass through.
         /// </summary>
         public static int ExitAfterTools(int stepExit, bool installersPresent) {
-            int code = stepExit == 0 || stepExit == ExitRestartRequired || stepExit == ExitRestartInitiated || installersPresent ? stepExit : ExitFilesMissing;
-            return code;
+            return stepExit == 0 || stepExit == ExitRestartRequired || stepExit == ExitRestartInitiated || installersPresent ? stepExit : ExitFilesMissing;
         }
 
         public static string StatusLine(string step, int exit, DateTime utc) {

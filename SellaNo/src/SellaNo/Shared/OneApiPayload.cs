@@ -67,8 +67,8 @@ namespace SellaNo.Shared {
         }
 
         public static bool SpaceEnough(long freeBytes) {
-            // 30 GiB = 32212254720 bytes; the cast keeps the multiplication in long.
-            return freeBytes >= (long)RequiredFreeGb * Gb;
+            // 30 GiB = 32212254720 bytes; Gb is a long, so the multiplication stays in long.
+            return freeBytes >= RequiredFreeGb * Gb;
         }
 
         public static string SpaceDetail(string driveRoot, long freeBytes) {

@@ -28,7 +28,7 @@ namespace FendeTor.Common.Login
         }
 
         /// <summary>Matches the CloudLogin delegate.</summary>
-        internal async Task<CloudLoginResult> LoginAsync(LoginProvider provider, string providerToken, string discordId, string emailField)
+        internal async Task<CloudLoginResult> LoginAsync(LoginProvider provider, string providerToken, string discordId, string email)
         {
             EnsureTls12();
             string body = JsonLine.Object(new List<KeyValuePair<string, object>>
@@ -36,7 +36,7 @@ namespace FendeTor.Common.Login
                 new KeyValuePair<string, object>("provider", provider == LoginProvider.Discord ? "discord" : "google"),
                 new KeyValuePair<string, object>("token", providerToken),
                 new KeyValuePair<string, object>("discord_id", discordId),
-                new KeyValuePair<string, object>("email", emailField),
+                new KeyValuePair<string, object>("email", email),
                 new KeyValuePair<string, object>("device", deviceInfo)
             });
             int status;

@@ -43,5 +43,5 @@ namespace FendeTor.Common.Login
     /// <summary>
     /// Registers a provider token with the cloud side and yields the login result asynchronously.
     /// </summary>
-    internal delegate System.Threading.Tasks.Task<CloudLoginResult> CloudLogin(LoginProvider provider, string providerToken, string discordId, string emailField);
+    internal delegate Task<CloudLoginResult> CloudLogin(LoginProvider provider, string providerToken, string discordId, string email);
 }
