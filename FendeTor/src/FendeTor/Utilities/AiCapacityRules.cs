@@ -110,20 +110,18 @@ namespace FendeTor.Utilities
                 case DeviceDetecter.AI_ENV.NVIDIA_Desktop:
                 case DeviceDetecter.AI_ENV.NVIDIA_Laptop:
                     {
-                        string gpuLog;
                         DeviceDetecter.GPURawData raw;
                         // Detection runs again here to get the adapter data. Its own log text is
                         // discarded because Evaluate has already logged it.
-                        det.CheckGPU_NVIDIA(out gpuLog, out raw);
+                        det.CheckGPU_NVIDIA(out _, out raw);
                         return Discrete(raw, "NVIDIA", out log);
                     }
                 case DeviceDetecter.AI_ENV.AMD:
                 case DeviceDetecter.AI_ENV.AMD_Desktop:
                 case DeviceDetecter.AI_ENV.AMD_Laptop:
                     {
-                        string gpuLog;
                         DeviceDetecter.GPURawData raw;
-                        det.CheckGPU_AMD(out gpuLog, out raw);
+                        det.CheckGPU_AMD(out _, out raw);
                         return Discrete(raw, "AMD ROCm", out log);
                     }
                 // The 8k, 4k and 2k suffixes on the AMD iGPU values do not fix the result. The

@@ -244,7 +244,7 @@ namespace FendeTor.Utilities
 
                     // The tier depends on RAM: 16 GB or less gives 2k, anything more gives 4k. A
                     // failed memory query leaves TotalRamGb at 0, which also gives 2k.
-                    AI_ENV env = TotalRamGb <= 16 ? AI_ENV.iGPU_AMD_2k : AI_ENV.iGPU_AMD_4k;
+                    AI_ENV env = TotalRamGb <= AiCapacityRules.SystemRamK4ThresholdGb ? AI_ENV.iGPU_AMD_2k : AI_ENV.iGPU_AMD_4k;
                     log += $"CheckiGPU AMD supported ({amdReason}) -> {env}\n";
                     if (TierRank(env) > TierRank(best_env))
                     {
@@ -427,7 +427,7 @@ namespace FendeTor.Utilities
                 return true;
             }
         }
-        public class AIEAnvType
+        public class AIEnvType
         {
             public string Vender;
             public AI_ENV Type = AI_ENV.None;
@@ -737,38 +737,38 @@ namespace FendeTor.Utilities
                 string pre = m.Value.Substring(0, m.Length - 2);
                 string post = m.Value.Substring(m.Length - 2, 2);
 
-                int v1 = 0, v2 = 0;
-                if (!(int.TryParse(pre, out v1)) || !(int.TryParse(post, out v2)))
+                int series = 0, tier = 0;
+                if (!(int.TryParse(pre, out series)) || !(int.TryParse(post, out tier)))
                 {
                     log += $"CheckGPU_NVIDIA pre:{pre} post:{post}\n";
                     continue;
                 }
 
-                log += $"CheckGPU_NVIDIA v1:{v1} v2:{v2}\n";
+                log += $"CheckGPU_NVIDIA v1:{series} v2:{tier}\n";
 
                 // 30 系列顯存 10gb 以下不顯示
-                if (v1 == 30 && v2 >= 80)
+                if (series == 30 && tier >= 80)
                 {
                     matched = gpu;
                     log += $"CheckGPU_NVIDIA ok {gpu.Name}\n";
                     return true;
                 }
                 // 40 系列顯存 16gb 以下不顯示
-                if (v1 == 40 && v2 >= 60)
+                if (series == 40 && tier >= 60)
                 {
                     matched = gpu;
                     log += $"CheckGPU_NVIDIA ok {gpu.Name}\n";
                     return true;
                 }
                 // 50 系列顯存 16gb 以下不顯示
-                if (v1 == 50 && v2 >= 60)
+                if (series == 50 && tier >= 60)
                 {
                     matched = gpu;
                     log += $"CheckGPU_NVIDIA ok {gpu.Name}\n";
                     return true;
                 }
                 // 更新的系列一律通過
-                if (v1 > 50)
+                if (series > 50)
                 {
                     matched = gpu;
                     log += $"CheckGPU_NVIDIA ok {gpu.Name}\n";

@@ -116,21 +116,21 @@ namespace FendeTor.Utilities
 
                 // Index just after the main log inside this unit. The speed log and identity log
                 // are inserted there, ahead of the package logs, and the speed log comes first.
-                int confirmationSlot = result.Entries.Count - unit.Count + 1;
+                int sidecarSlot = result.Entries.Count - unit.Count + 1;
                 InstallerLogCandidate speed = SpeedLogOf(all, main);
                 // Speed and identity logs are optional extras. Each is added only if it still
                 // fits, and neither one triggers budget exhaustion.
                 if (speed != null && budgetUsed + speed.Length <= MaxInputBytes)
                 {
                     budgetUsed += speed.Length;
-                    result.Entries.Insert(confirmationSlot++,
+                    result.Entries.Insert(sidecarSlot++,
                         WholeAs(speed, SpeedLogName.ZipEntryForHistory(speed.Name)));
                 }
                 InstallerLogCandidate identity = IdentityLogOf(all, main);
                 if (identity != null && budgetUsed + identity.Length <= MaxInputBytes)
                 {
                     budgetUsed += identity.Length;
-                    result.Entries.Insert(confirmationSlot,
+                    result.Entries.Insert(sidecarSlot,
                         WholeAs(identity, IdentityLogName.ZipEntryForHistory(identity.Name)));
                 }
             }
@@ -170,9 +170,9 @@ namespace FendeTor.Utilities
                 foreach (InstallerLogCandidate file in PackageLogsOf(all, main))
                     result.Entries.Add(Whole(file));
                 InstallerLogCandidate speed = SpeedLogOf(all, main);
-                if (speed != null) result.Entries.Add(WholeAs(speed, "installer_download_speed.jsonl"));
+                if (speed != null) result.Entries.Add(WholeAs(speed, SpeedLogName.ZipEntry));
                 InstallerLogCandidate identity = IdentityLogOf(all, main);
-                if (identity != null) result.Entries.Add(WholeAs(identity, "installer_identity.json"));
+                if (identity != null) result.Entries.Add(WholeAs(identity, IdentityLogName.ZipEntry));
             }
             foreach (InstallerLogCandidate helper in HelperLogs(all))
                 result.Entries.Add(Tail(helper));
@@ -273,10 +273,9 @@ namespace FendeTor.Utilities
             InstallerLogCandidate main)
         {
             string expected = SpeedLogName.ForMainLog(main.Name);
-            // The bare file name here appears to be what comes back when the main name has no
-            // usable stamp. Matching it would attach another session's speed log, so no speed log
-            // is used.
-            if (expected == "installer_download_speed.jsonl") return null;
+            // ForMainLog falls back to the bare zip entry name when the main name has no usable
+            // stamp. Matching it would attach another session's speed log, so no speed log is used.
+            if (expected == SpeedLogName.ZipEntry) return null;
             return all.FirstOrDefault(c => c.Origin == main.Origin && c.Length > 0
                 && c.Length <= MaxFileBytes && c.Name == expected);
         }

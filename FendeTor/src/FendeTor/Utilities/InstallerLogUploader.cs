@@ -420,7 +420,7 @@ namespace FendeTor.Utilities
             string windowsTempDirectory)
         {
             List<InstallerLogCandidate> candidates = new List<InstallerLogCandidate>();
-            AddCandidates(candidates, "temp", tempDirectory);
+            AddCandidates(candidates, InstallerLogInventory.TempOrigin, tempDirectory);
             // Windows temp is scanned only when it differs from the user temp, so the same file is
             // never listed twice under two origins.
             if (!string.IsNullOrWhiteSpace(windowsTempDirectory)
@@ -471,7 +471,7 @@ namespace FendeTor.Utilities
         {
             // A missing or unreadable state file counts as "nothing uploaded yet", with ordinal
             // keys.
-            try { return InstallerLogInventory.ParseUploadState(File.ReadAllText(Path.Combine(tempDirectory, "darlin-installer-uploaded.txt"), Encoding.UTF8)); }
+            try { return InstallerLogInventory.ParseUploadState(File.ReadAllText(Path.Combine(tempDirectory, InstallerLogInventory.StateFileName), Encoding.UTF8)); }
             catch (Exception exception) when (IsListingException(exception)) { return new Dictionary<string, long>(StringComparer.Ordinal); }
         }
 
@@ -486,7 +486,7 @@ namespace FendeTor.Utilities
                     Dictionary<string, long> state = ReadUploadState(tempDirectory);
                     InstallerLogInventory.MarkUploaded(state, entries);
                     File.WriteAllText(
-                        Path.Combine(tempDirectory, "darlin-installer-uploaded.txt"),
+                        Path.Combine(tempDirectory, InstallerLogInventory.StateFileName),
                         InstallerLogInventory.FormatUploadState(state),
                         new UTF8Encoding(false));
                 }
@@ -659,13 +659,13 @@ namespace FendeTor.Utilities
         {
             // The bearer value is built from the local time at the moment of the call and stays
             // the same for every retry.
-            string authorizationFileName =
+            string authorizationToken =
                 "installer_" + DateTime.Now.ToString("yyyyMMddHHmmss", CultureInfo.InvariantCulture);
             using (HttpResponseMessage response = await SendWithRetryAsync(
                        () =>
                        {
                            HttpRequestMessage request = new HttpRequestMessage(HttpMethod.Post, endpointUri);
-                           request.Headers.Add("Authorization", "Bearer " + authorizationFileName);
+                           request.Headers.Add("Authorization", "Bearer " + authorizationToken);
                            string json = JsonConvert.SerializeObject(new PresignedUrlRequest
                            {
                                filename = archiveFileName,

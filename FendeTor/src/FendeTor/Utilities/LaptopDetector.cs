@@ -97,8 +97,7 @@ namespace FendeTor.Utilities
                         else
                         {
                             // Fallback 到系統檢測
-                            DeviceType typeBySystem = DetectTypeFromSystem();
-                            gpuInfo.Type = typeBySystem;
+                            gpuInfo.Type = DetectTypeFromSystem();
                             gpuInfo.DetectionMethod = "System Chassis Type";
                         }
 
