@@ -140,7 +140,7 @@ namespace FendeTor.Views
 
         public bool RestartRequired { get; private set; }
 
-        public bool ApplyRestartRestartRequired { get; private set; }
+        public bool ApplyRestartRequired { get; private set; }
 
         /// <summary>
         /// The Shutdown event asks Burn to restart when this is set.
@@ -668,8 +668,8 @@ namespace FendeTor.Views
         {
             applying = false;
             Status = e.Status;
-            ApplyRestartRestartRequired = e.Restart == ApplyRestart.RestartRequired;
-            RestartRequired = ApplyRestartRestartRequired && Bootstrapper.Command.Restart != Restart.Never;
+            ApplyRestartRequired = e.Restart == ApplyRestart.RestartRequired;
+            RestartRequired = ApplyRestartRequired && Bootstrapper.Command.Restart != Restart.Never;
             IsInstallCanceled = IsInstallCanceled || cancelRequested;
             identity.Apply = ResumeGate.Hex(e.Status);
             Log(LogLevel.Standard, "Apply complete: status=" + ResumeGate.Hex(e.Status) + " restart=" + e.Restart + " canceled=" + IsInstallCanceled);

@@ -148,12 +148,12 @@ namespace FendeTor.Views.Dialogs
                 }
 
                 // 判断是否以 "http" 开头，自动决定协议
-                string prefix = matchString.StartsWith("http") ? matchString : "https://" + matchString;
+                string url = matchString.StartsWith("http") ? matchString : "https://" + matchString;
 
                 // 添加超链接
-                var hyperlink = new Hyperlink(new Run(prefix))
+                var hyperlink = new Hyperlink(new Run(url))
                 {
-                    NavigateUri = new Uri(prefix)
+                    NavigateUri = new Uri(url)
                 };
                 hyperlink.RequestNavigate += hyperlinkHandler;
                 inlines.Add(hyperlink);
@@ -234,7 +234,7 @@ namespace FendeTor.Views.Dialogs
                 dialog.WindowStartupLocation = WindowStartupLocation.CenterScreen;
             }
 
-            var result = dialog.ShowDialog();
+            dialog.ShowDialog();
 
             // Result is returned instead of ShowDialog's bool because false covers both No and
             // Cancel.

@@ -23,7 +23,7 @@ namespace FendeTor.Views.Pages.FinishPage
             // Both flags are captured once. The button text and the Next command keep using these
             // values even if the wizard's flags change later.
             var restartRequired = wizardViewModel.RestartRequired;
-            var allowToRestart = wizardViewModel.ApplyRestartRestartRequired;
+            var applyRestartRequired = wizardViewModel.ApplyRestartRequired;
 
             BackButtonText = i18n.FinishPage_ExitButtonText;
             // When a restart is pending, Next reboots instead of exiting.
@@ -79,13 +79,11 @@ namespace FendeTor.Views.Pages.FinishPage
             {
                 // Installation is done and restart will take place.
             }
-            else if (allowToRestart && !Bootstrapper.Preload.NoOutbound)
+            else if (applyRestartRequired && !Bootstrapper.Preload.NoOutbound)
             {
-                // The success call is made only when ApplyRestartRestartRequired is set and
+                // The success call is made only when ApplyRestartRequired is set and
                 // outbound traffic is allowed.
-                var successUrl = Bootstrapper.Engine.StringVariables["SUCCESS_CALL_URL"];
-
-                SuccessCall(successUrl);
+                SuccessCall(Bootstrapper.Engine.StringVariables["SUCCESS_CALL_URL"]);
             }
         }
 

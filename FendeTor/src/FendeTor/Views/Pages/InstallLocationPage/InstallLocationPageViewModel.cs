@@ -270,8 +270,7 @@ namespace FendeTor.Views.Pages.InstallLocationPage
             var productName = this.WizardViewModel.Bootstrapper.BundleName ?? "darlin";
             // The C: suffix follows the 64-bit Program Files folder with its root removed, e.g.
             // "C:\Program Files\Corvane.ai" gives "Program Files\Corvane.ai".
-            var suffix = Path.Combine(GetProgramFilesX64Path(), "Corvane.ai");
-            installPathSuffix_for_c = ExtractSuffix(suffix);
+            installPathSuffix_for_c = ExtractSuffix(Path.Combine(GetProgramFilesX64Path(), "Corvane.ai"));
             // Other drives use a fixed folder instead, e.g. D: gives "D:\CorvaneApp\Corvane.ai".
             installPathSuffix_for_not_c = Path.Combine("CorvaneApp", "Corvane.ai");
 

@@ -10,7 +10,7 @@ namespace FendeTor.Views.Pages.LoginPage
 {
     public class LoginPageViewModel : PageViewModel
     {
-        /// <summary>默认 5 分钟超时（§7 at-a-glance：google/discord 5min）。</summary>
+        /// <summary>默认 5 分钟超时（google/discord 5min）。</summary>
         internal static readonly TimeSpan BrowserTimeout = TimeSpan.FromMinutes(5);
 
         /// <summary>
@@ -109,7 +109,7 @@ namespace FendeTor.Views.Pages.LoginPage
                 : "Google";
         }
 
-        // ---- 登录入口（§7 at-a-glance 流程）----
+        // ---- 登录入口 ----
 
         private async void Start(LoginProvider provider)
         {
@@ -207,7 +207,7 @@ namespace FendeTor.Views.Pages.LoginPage
             }
         }
 
-        // ---- 结果 → 用户可读文案（§5.4 既有对白不变）----
+        // ---- 结果 → 用户可读文案（既有对白不变）----
 
         internal static string FailureText(LoginResult r)
         {
@@ -229,7 +229,7 @@ namespace FendeTor.Views.Pages.LoginPage
             }
         }
 
-        /// <summary>浏览器侧成功页（§7.2 T3）。</summary>
+        /// <summary>浏览器侧成功页。</summary>
         private static string CallbackHtml()
         {
             // The localized title is HTML-encoded because it is concatenated straight into markup.

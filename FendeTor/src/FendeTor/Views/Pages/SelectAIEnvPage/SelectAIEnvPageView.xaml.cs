@@ -171,8 +171,7 @@ namespace FendeTor.Views.Pages.SelectAIEnvPage
                 AI_INFERENCE_Helper.Set(inference);
                 WizardViewModel.Instance.Bootstrapper.Engine.Log(Microsoft.Tools.WindowsInstallerXml.Bootstrapper.LogLevel.Verbose, logWhy);
             }
-            string info = "SetAIEnv " + value;
-            WizardViewModel.Instance.Bootstrapper.Engine.Log(Microsoft.Tools.WindowsInstallerXml.Bootstrapper.LogLevel.Verbose, info);
+            WizardViewModel.Instance.Bootstrapper.Engine.Log(Microsoft.Tools.WindowsInstallerXml.Bootstrapper.LogLevel.Verbose, "SetAIEnv " + value);
 
             // Compared against AI_ENV_NVIDIA as set by detection, so the driver check follows
             // whichever value ("9" or "11") was assigned for this device.
@@ -244,8 +243,7 @@ namespace FendeTor.Views.Pages.SelectAIEnvPage
                 if (match.Success)
                 {
                     string cudaVersion = match.Groups[1].Value;
-                    string info = "Extracted CUDA Version: " + cudaVersion;
-                    Console.WriteLine(info); // 输出提取的版本号
+                    Console.WriteLine("Extracted CUDA Version: " + cudaVersion); // 输出提取的版本号
 
                     // NVIDIA 安装包要求的最低版 NVIDIA 驱动程序为 572.61
                     var leastDriverVersion = new Version("572.61");
@@ -254,14 +252,12 @@ namespace FendeTor.Views.Pages.SelectAIEnvPage
                 }
                 else
                 {
-                    string info = "CUDA Version not found.";
-                    Console.WriteLine(info);
+                    Console.WriteLine("CUDA Version not found.");
                 }
             }
             catch (Exception ex)
             {
-                string info = "Error running nvidia-smi: " + ex.Message;
-                Console.WriteLine(info);               
+                Console.WriteLine("Error running nvidia-smi: " + ex.Message);               
             }
             return false;
         }
