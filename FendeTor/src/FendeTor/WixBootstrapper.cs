@@ -789,8 +789,7 @@ namespace FendeTor
                 }
 
                 string[] vmDetails = null;
-                // IsPhysicalMachine returns true for a physical machine. A skipped check leaves vmDetails
-                // null, which is logged with no details.
+                // A skipped check leaves vmDetails null, which is logged with no details.
                 bool vmOk = skipVMCheck || IsPhysicalMachine(out vmDetails);
                 LogPreCheck("vm", skipVMCheck ? PreCheckLog.Skipped(FirstSkipFlag(args, "-skipcheck", "-skipcheckvm")) : PreCheckLog.Result(vmOk), vmDetails);
                 if (!vmOk)
